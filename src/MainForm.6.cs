@@ -398,7 +398,7 @@ namespace DatabaseRecoverySuite
                                         if (repairErrors.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0)
                                         {
                                             UpdateProgress(65, "REPAIR_REBUILD incomplete — escalating to REPAIR_ALLOW_DATA_LOSS...");
-                                            AddLog("Warning: REPAIR_REBUILD could not fix all errors. Running REPAIR_ALLOW_DATA_LOSS (may lose some data).", isError: true);
+                                            AddLog("Warning: REPAIR_REBUILD could not fix all errors. Running REPAIR_ALLOW_DATA_LOSS (may lose some data).", error: true);
                                             try
                                             {
                                                 var allowCmd = LongCmd(
@@ -406,7 +406,7 @@ namespace DatabaseRecoverySuite
                                                 allowCmd.ExecuteNonQuery();
                                                 AddLog("REPAIR_ALLOW_DATA_LOSS completed.");
                                             }
-                                            catch (Exception allowEx) { AddLog("REPAIR_ALLOW_DATA_LOSS failed: " + allowEx.Message, isError: true); }
+                                            catch (Exception allowEx) { AddLog("REPAIR_ALLOW_DATA_LOSS failed: " + allowEx.Message, error: true); }
                                         }
                                         else { AddLog("Standard repair (REPAIR_REBUILD) executed successfully."); }
                                     }
