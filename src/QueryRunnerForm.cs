@@ -218,9 +218,18 @@ namespace DatabaseRecoverySuite
                         DataTable dt = new DataTable();
                         try
                         {
-                            using (SqlDataAdapter da = new SqlDataAdapter(cmd))
-                                da.Fill(dt);
+                            // A statement that returns no columns (INSERT, UPDATE, CREATE …) has run
+                            // once here, so its row count is shown rather than an empty grid.
+                            int affected;
+                            using (SqlDataReader rdr = cmd.ExecuteReader()) { dt.Load(rdr); affected = rdr.RecordsAffected; }
                             sw.Stop();
+                            if (dt.Columns.Count == 0)
+                            {
+                                lblStatus.Text = string.Format("✅ {0} row(s) affected · {1}ms", affected, sw.ElapsedMilliseconds);
+                                lblStatus.ForeColor = Color.FromArgb(16, 100, 50);
+                                _log(string.Format("Non-query OK: {0} rows affected in {1}ms", affected, sw.ElapsedMilliseconds), false);
+                                return;
+                            }
                             gridResults.DataSource = dt;
                             // Auto-fit columns to content, capped at 300px so wide columns don't break the layout
                             foreach (DataGridViewColumn col in gridResults.Columns)

@@ -8,7 +8,9 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using System.Data.SqlClient;
 using CashfreeStandIn;
+using SqlServerStandIn;
 using DatabaseRecoverySuite;
 using Xunit;
 
@@ -26,6 +28,8 @@ namespace DataRepairPro.Tests
         private static Control marshal;
         public static readonly string Home = Path.Combine(Path.GetTempPath(), "drp-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly CashfreeServer Cashfree;
+        public static readonly Server Sql;
+        private static int databases;
         private static readonly Dictionary<string, string> settings = new Dictionary<string, string>();
         private static readonly List<Exception> errors = new List<Exception>();
 
@@ -44,6 +48,7 @@ namespace DataRepairPro.Tests
             int port = FreePort();
             Cashfree = new CashfreeServer(port);
             Setting("CashfreeApiBase", "http://127.0.0.1:" + port + "/pg");
+            Sql = new Server(FreePort(), Path.Combine(Home, "sql"), "master@123", false);
             var ready = new ManualResetEventSlim();
             Control c = null;
             var ui = new Thread(() =>
@@ -210,6 +215,63 @@ namespace DataRepairPro.Tests
             Post(() => Get<Label>(Form, "lblLicenseStatus").PerformClickLabel());
             Pay("order-" + Guid.NewGuid().ToString("N"));
             WaitUntil(() => Get<bool>(Form, "isDatabaseLicensed"), "licence");
+        }
+
+        public static string SqlAddress => "127.0.0.1," + Sql.Port;
+
+        /// <summary>Runs the test's own SQL against the stand-in as sa.</summary>
+        public static object Exec(string db, string sql)
+        {
+            using (var c = new SqlConnection($"Data Source={SqlAddress};Initial Catalog={db};User ID=sa;Password=master@123;Pooling=false"))
+            {
+                c.Open();
+                return new SqlCommand(sql, c).ExecuteScalar();
+            }
+        }
+
+        /// <summary>A new database made by the test, with the given SQL run in it.</summary>
+        public static string NewDatabase(string sql = null)
+        {
+            string name = "db" + Interlocked.Increment(ref databases);
+            Exec("master", $"CREATE DATABASE [{name}]");
+            if (sql != null) Exec(name, sql);
+            return name;
+        }
+
+        /// <summary>Fills the connection fields, clicks Connect and, given a database, selects it and waits for its tables.</summary>
+        public void Connect(string db = null, string password = "master@123")
+        {
+            OnUi(() =>
+            {
+                Get<TextBox>(Form, "txtSqlServer").Text = SqlAddress;
+                Get<ComboBox>(Form, "cmbSqlAuth").SelectedIndex = 1;
+                Get<TextBox>(Form, "txtSqlUser").Text = "sa";
+                Get<TextBox>(Form, "txtSqlPass").Text = password;
+            });
+            int from = Log.Length;
+            Call("BtnSqlConnect_Click", null, EventArgs.Empty);
+            if (password != "master@123") return;
+            WaitUntil(() => Log.Substring(from).Contains("Connected successfully"), "connection");
+            if (db != null) UseDatabase(db);
+        }
+
+        public void UseDatabase(string db)
+        {
+            int from = Log.Length;
+            OnUi(() => Get<ComboBox>(Form, "cmbSqlDb").SelectedItem = db);
+            WaitUntil(() => Log.Substring(from).Contains("Loaded "), "tables of " + db);
+        }
+
+        public List<string> Tables => OnUi(() => Get<DataGridView>(Form, "dgvLiveTables").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Tag).ToList());
+
+        public void SelectTable(string table)
+        {
+            OnUi(() =>
+            {
+                var grid = Get<DataGridView>(Form, "dgvLiveTables");
+                grid.ClearSelection();
+                grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Tag == table).Selected = true;
+            });
         }
 
         public string Log => OnUi(() => Get<RichTextBox>(Form, "txtLogs").Text);
