@@ -9,7 +9,7 @@ namespace DatabaseRecoverySuite
 {
     internal class SqlServerInstaller
     {
-        private const string DownloadUrl = "https://go.microsoft.com/fwlink/p/?linkid=2269348&clcid=0x409&culture=en-us&country=US";
+        private static string DownloadUrl => System.Configuration.ConfigurationManager.AppSettings["SqlServerDownloadUrl"] ?? "https://go.microsoft.com/fwlink/p/?linkid=2269348&clcid=0x409&culture=en-us&country=US";
 
         public event Action<string> StatusChanged;
         public event Action<int> ProgressChanged;

@@ -6,7 +6,7 @@ namespace DatabaseRecoverySuite
 {
     internal class SsmsInstaller
     {
-        private const string DownloadUrl = "https://aka.ms/ssmsfullsetup";
+        private static string DownloadUrl => System.Configuration.ConfigurationManager.AppSettings["SsmsDownloadUrl"] ?? "https://aka.ms/ssmsfullsetup";
 
         public event Action<string> StatusChanged;
         public event Action<int> ProgressChanged;

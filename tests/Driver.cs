@@ -29,9 +29,12 @@ namespace DataRepairPro.Tests
         public static readonly string Home = Path.Combine(Path.GetTempPath(), "drp-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly CashfreeServer Cashfree;
         public static readonly Server Sql;
+        /// <summary>The folder the download host serves; the download URL settings point into it.</summary>
+        public static readonly string Downloads = Path.Combine(Home, "downloads");
         private static int databases;
         private static readonly Dictionary<string, string> settings = new Dictionary<string, string>();
         private static readonly List<Exception> errors = new List<Exception>();
+        private static int pending;
 
         public MainForm Form { get; private set; }
 
@@ -49,6 +52,11 @@ namespace DataRepairPro.Tests
             Cashfree = new CashfreeServer(port);
             Setting("CashfreeApiBase", "http://127.0.0.1:" + port + "/pg");
             Sql = new Server(FreePort(), Path.Combine(Home, "sql"), "master@123", false);
+            Directory.CreateDirectory(Downloads);
+            port = FreePort();
+            new DownloadHost.FileHost(port, Downloads);
+            Setting("SqlServerDownloadUrl", $"http://127.0.0.1:{port}/SqlExpressSetup.exe");
+            Setting("SsmsDownloadUrl", $"http://127.0.0.1:{port}/SsmsSetup.exe");
             var ready = new ManualResetEventSlim();
             Control c = null;
             var ui = new Thread(() =>
@@ -96,7 +104,8 @@ namespace DataRepairPro.Tests
         /// <summary>Runs on the UI thread without waiting, for work that opens modal dialogs.</summary>
         public static void Post(Action a)
         {
-            marshal.BeginInvoke(new Action(() => { try { a(); } catch (Exception ex) { lock (errors) errors.Add(ex); } }));
+            Interlocked.Increment(ref pending);
+            marshal.BeginInvoke(new Action(() => { try { a(); } catch (Exception ex) { lock (errors) errors.Add(ex); } finally { Interlocked.Decrement(ref pending); } }));
         }
 
         /// <summary>Calls one of MainForm's own handlers, as its menu item or button does.</summary>
@@ -280,6 +289,8 @@ namespace DataRepairPro.Tests
 
         public void Dispose()
         {
+            // A handler still finishing after its last dialog closed is let finish first.
+            for (int i = 0; i < 30 && pending > 0; i++) Thread.Sleep(100);
             Post(() => { foreach (var f in Application.OpenForms.Cast<Form>().Reverse().ToList()) f.Close(); });
             WaitUntil(() => Application.OpenForms.Count == 0, "windows to close");
             lock (errors) { var e = errors.ToList(); errors.Clear(); if (e.Count > 0) throw new Exception("UI thread failed", e[0]); }
