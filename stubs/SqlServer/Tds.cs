@@ -208,7 +208,12 @@ namespace SqlServerStandIn
             this.server = server; this.client = client; Spid = spid; net = client.GetStream();
         }
 
-        public void Kill() { Killed = true; try { client.Close(); } catch { } }
+        public void Kill()
+        {
+            Killed = true;
+            lock (server.Sessions) server.Sessions.Remove(this);
+            try { client.Close(); } catch { }
+        }
 
         public void Run()
         {
