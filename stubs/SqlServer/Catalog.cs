@@ -18,7 +18,7 @@ namespace SqlServerStandIn
     {
         static Session()
         {
-            foreach (var f in new[] { typeof(ObjectIdFn), typeof(ObjectNameFn), typeof(ObjectSchemaNameFn), typeof(DbIdFn), typeof(DbNameFn), typeof(ColumnPropertyFn), typeof(DateDiffFn) })
+            foreach (var f in new[] { typeof(ObjectIdFn), typeof(ObjectNameFn), typeof(ObjectSchemaNameFn), typeof(DbIdFn), typeof(DbNameFn), typeof(ColumnPropertyFn), typeof(DateDiffFn), typeof(ServerPropertyFn), typeof(FilePropertyFn) })
                 SqliteFunction.RegisterFunction(f);
         }
 
@@ -30,6 +30,7 @@ namespace SqlServerStandIn
             { "INFORMATION_SCHEMA.TABLE_CONSTRAINTS", "CONSTRAINT_CATALOG NVARCHAR(128), CONSTRAINT_SCHEMA NVARCHAR(128), CONSTRAINT_NAME NVARCHAR(128), TABLE_CATALOG NVARCHAR(128), TABLE_SCHEMA NVARCHAR(128), TABLE_NAME NVARCHAR(128), CONSTRAINT_TYPE VARCHAR(11)" },
             { "INFORMATION_SCHEMA.KEY_COLUMN_USAGE", "CONSTRAINT_NAME NVARCHAR(128), TABLE_SCHEMA NVARCHAR(128), TABLE_NAME NVARCHAR(128), COLUMN_NAME NVARCHAR(128), ORDINAL_POSITION INT" },
             { "sys.foreign_keys", "name NVARCHAR(128), object_id INT, parent_object_id INT, referenced_object_id INT, type CHAR(2), type_desc NVARCHAR(60)" },
+            { "sys.database_files", "file_id INT, name NVARCHAR(128), type TINYINT, type_desc NVARCHAR(60), physical_name NVARCHAR(260), size INT, max_size INT, growth INT, is_percent_growth BIT" },
             { "sys.tables", "name NVARCHAR(128), object_id INT, schema_id INT, type CHAR(2)" },
         };
 
@@ -43,10 +44,18 @@ namespace SqlServerStandIn
             switch (view)
             {
                 case "sys.databases":
-                    lock (server.Databases) rows.AddRange(server.Databases.Select(d => new object[] { d.Name, d.Id, d.StateCode, d.State, d.Access, d.Recovery }));
+                    List<DbInfo> dbs;
+                    lock (server.Databases) dbs = server.Databases.ToList();
+                    foreach (var d in dbs) server.Check(d);
+                    rows.AddRange(dbs.Select(d => new object[] { d.Name, d.Id, d.StateCode, d.State, d.Access, d.Recovery }));
                     break;
                 case "INFORMATION_SCHEMA.TABLES":
                     rows.AddRange(Tables.Select(t => new object[] { Database, "dbo", t, "BASE TABLE" }));
+                    break;
+                case "sys.database_files":
+                    var me = server.Find(Database);
+                    rows.Add(new object[] { 1, me.DataName, 0, "ROWS", me.Mdf, Pages(me.Mdf), -1, 8192, false });
+                    rows.Add(new object[] { 2, me.LogName, 1, "LOG", me.Ldf, Pages(me.Ldf), 268435456, 8192, false });
                     break;
                 case "sys.tables":
                     rows.AddRange(Tables.Select(t => new object[] { t, ObjectId(t), 1, "U" }));
@@ -97,6 +106,9 @@ namespace SqlServerStandIn
                     list.Add(new ColInfo { Cid = Convert.ToInt32(r[0]), Name = r[1].ToString(), Type = r[2].ToString(), NotNull = Convert.ToInt32(r[3]) != 0, Default = r.IsDBNull(4) ? null : r[4].ToString(), Pk = Convert.ToInt32(r[5]) });
             return list;
         }
+
+        internal long FreePages() { using (var c = new SqliteCommand("PRAGMA freelist_count", conn)) return Convert.ToInt64(c.ExecuteScalar()); }
+        internal long PageSize() { using (var c = new SqliteCommand("PRAGMA page_size", conn)) return Convert.ToInt64(c.ExecuteScalar()); }
 
         internal string CreateSql(string table)
         {
@@ -273,6 +285,37 @@ namespace SqlServerStandIn
             var col = s.TableInfo(table).FirstOrDefault(c => c.Name.Equals(Convert.ToString(a[1]), StringComparison.OrdinalIgnoreCase));
             if (col == null) return null;
             return col.Pk > 0 && col.Type.Equals("INTEGER", StringComparison.OrdinalIgnoreCase) && s.CreateSql(table).IndexOf("AUTOINCREMENT", StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0;
+        }
+    }
+
+    [SqliteFunction(Name = "SERVERPROPERTY", Arguments = 1, FuncType = FunctionType.Scalar)]
+    internal class ServerPropertyFn : SqliteFunction
+    {
+        public override object Invoke(object[] a)
+        {
+            switch (Convert.ToString(a[0]))
+            {
+                case "InstanceDefaultDataPath": case "InstanceDefaultLogPath": return Session.Current.DataFolder.TrimEnd('/') + "/";
+                case "ProductVersion": return "16.0.1000.6";
+                case "Edition": return "Express Edition (64-bit)";
+                case "InstanceName": return "SQLEXPRESS";
+                default: return null;
+            }
+        }
+    }
+
+    [SqliteFunction(Name = "FILEPROPERTY", Arguments = 2, FuncType = FunctionType.Scalar)]
+    internal class FilePropertyFn : SqliteFunction
+    {
+        /// <summary>SpaceUsed in 8 KB pages: the data file's pages less SQLite's free list; the whole log.</summary>
+        public override object Invoke(object[] a)
+        {
+            var s = Session.Current;
+            var db = s.FindDb(s.Database);
+            if (!Convert.ToString(a[1]).Equals("SpaceUsed", StringComparison.OrdinalIgnoreCase)) return null;
+            if (Convert.ToString(a[0]).Equals(db.LogName, StringComparison.OrdinalIgnoreCase)) return Session.Pages(db.Ldf);
+            if (!Convert.ToString(a[0]).Equals(db.DataName, StringComparison.OrdinalIgnoreCase)) return null;
+            return Math.Max(1, Session.Pages(db.Mdf) - s.FreePages() * s.PageSize() / 8192);
         }
     }
 

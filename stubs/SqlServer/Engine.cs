@@ -12,7 +12,7 @@ namespace SqlServerStandIn
 {
     internal class DbInfo
     {
-        public string Name, Mdf, Ldf, State = "ONLINE", Access = "MULTI_USER", Recovery = "SIMPLE";
+        public string Name, Mdf, Ldf, State = "ONLINE", Access = "MULTI_USER", Recovery = "SIMPLE", DataName, LogName;
         public int Id;
         public int StateCode => State == "ONLINE" ? 0 : State == "RESTORING" ? 1 : State == "RECOVERING" ? 2 : State == "SUSPECT" ? 4 : State == "EMERGENCY" ? 5 : 6;
     }
@@ -35,12 +35,12 @@ namespace SqlServerStandIn
                 foreach (var l in File.ReadAllLines(CatalogFile).Where(l => l.Length > 0))
                 {
                     var f = l.Split('\t');
-                    Databases.Add(new DbInfo { Id = int.Parse(f[0]), Name = f[1], Mdf = f[2], Ldf = f[3], State = f[4], Access = f[5], Recovery = f[6] });
+                    Databases.Add(new DbInfo { Id = int.Parse(f[0]), Name = f[1], Mdf = f[2], Ldf = f[3], State = f[4], Access = f[5], Recovery = f[6], DataName = f.Length > 8 ? f[7] : f[1], LogName = f.Length > 8 ? f[8] : f[1] + "_log" });
                 }
             int id = 1;
             foreach (var sys in new[] { "master", "tempdb", "model", "msdb" })
             {
-                if (Find(sys) == null) Databases.Add(new DbInfo { Id = id, Name = sys, Mdf = Path.Combine(DataFolder, sys + ".mdf"), Ldf = Path.Combine(DataFolder, sys + "_log.ldf") });
+                if (Find(sys) == null) Databases.Add(new DbInfo { Id = id, Name = sys, Mdf = Path.Combine(DataFolder, sys + ".mdf"), Ldf = Path.Combine(DataFolder, sys + "_log.ldf"), DataName = sys, LogName = sys + "_log" });
                 id++;
             }
             Databases.Sort((a, b) => a.Id.CompareTo(b.Id));
@@ -51,7 +51,7 @@ namespace SqlServerStandIn
         internal void SaveCatalog()
         {
             lock (Databases)
-                File.WriteAllLines(CatalogFile, Databases.Select(d => string.Join("\t", d.Id, d.Name, d.Mdf, d.Ldf, d.State, d.Access, d.Recovery)));
+                File.WriteAllLines(CatalogFile, Databases.Select(d => string.Join("\t", d.Id, d.Name, d.Mdf, d.Ldf, d.State, d.Access, d.Recovery, d.DataName, d.LogName)));
         }
 
         internal DbInfo Find(string name)
@@ -80,6 +80,8 @@ namespace SqlServerStandIn
             var db = Find(name);
             number = 4060;
             if (db == null) return $"Cannot open database \"{name}\" requested by the login. The login failed.";
+            number = 926;
+            if (!Check(db)) return $"Database '{db.Name}' cannot be opened. It has been marked SUSPECT by recovery. See the SQL Server errorlog for more information.";
             number = 924;
             if (db.Access == "SINGLE_USER" && SessionsIn(db.Name).Any(o => o != s))
                 return $"Database '{db.Name}' is already open and can only have one user at a time.";
@@ -96,6 +98,7 @@ namespace SqlServerStandIn
         internal List<string> Tables = new List<string>();
 
         internal DbInfo FindDb(string name) { return server.Find(name); }
+        internal string DataFolder => server.DataFolder;
         internal DbInfo FindDb(int id) { lock (server.Databases) return server.Databases.FirstOrDefault(d => d.Id == id); }
 
         internal void OpenDb()
@@ -106,7 +109,7 @@ namespace SqlServerStandIn
             conn = new SqliteConnection("Data Source=" + db.Mdf + ";Default Timeout=30");
             conn.Open();
             Exec("PRAGMA foreign_keys=ON");
-            if (fresh && !File.Exists(db.Ldf)) File.WriteAllBytes(db.Ldf, new byte[0]);
+            if (fresh) { Exec("PRAGMA user_version=" + new Random().Next(1, int.MaxValue)); WriteLog(db); }
         }
 
         internal void CloseDb() { conn?.Dispose(); conn = null; }
@@ -128,8 +131,9 @@ namespace SqlServerStandIn
                 if (rpc) { w.B(0x79); w.U32(0); }
                 w.Done(rpc ? 0xFE : 0xFD, 0, 0);
             }
-            catch (SqlError e)
+            catch (Exception x)
             {
+                var e = x as SqlError ?? (x is SqliteException se ? Map(se, sql) : new SqlError(50000, x.Message));
                 w.Message(true, e.Number, e.Severity, e.Message);
                 if (rpc) { w.B(0x79); w.U32(0); }
                 w.Done(rpc ? 0xFE : 0xFD, 0x02, 0);
@@ -196,6 +200,7 @@ namespace SqlServerStandIn
         private void Statement(string s, TdsWriter w, bool rpc)
         {
             Match m;
+            if (Maintenance(s, w, rpc)) return;
             if ((m = Regex.Match(s, @"^USE\s+(.+)$", I)).Success)
             {
                 string name = Unbracket(m.Groups[1].Value);
@@ -244,8 +249,8 @@ namespace SqlServerStandIn
                 string name = Unbracket(m.Groups[1].Value);
                 if (server.Find(name) != null) throw new SqlError(1801, $"Database '{name}' already exists. Choose a different database name.");
                 var db = AddDatabase(name, Path.Combine(server.DataFolder, name + ".mdf"), Path.Combine(server.DataFolder, name + "_log.ldf"));
-                using (var c = new SqliteConnection("Data Source=" + db.Mdf)) { c.Open(); using (var cmd = new SqliteCommand("PRAGMA user_version=1", c)) cmd.ExecuteNonQuery(); }
-                File.WriteAllBytes(db.Ldf, new byte[0]);
+                using (var c = new SqliteConnection("Data Source=" + db.Mdf)) { c.Open(); using (var cmd = new SqliteCommand("PRAGMA user_version=" + new Random().Next(1, int.MaxValue), c)) cmd.ExecuteNonQuery(); }
+                WriteLog(db);
                 server.Log("spid" + Spid, $"Starting up database '{name}'.");
                 Done(w, rpc, null);
                 return;
@@ -327,7 +332,7 @@ namespace SqlServerStandIn
         {
             lock (server.Databases)
             {
-                var db = new DbInfo { Name = name, Mdf = mdf, Ldf = ldf, Id = server.Databases.Max(d => d.Id) + 1 };
+                var db = new DbInfo { Name = name, Mdf = mdf, Ldf = ldf, Id = server.Databases.Max(d => d.Id) + 1, DataName = name, LogName = name + "_log" };
                 server.Databases.Add(db);
                 server.SaveCatalog();
                 return db;
@@ -449,7 +454,7 @@ namespace SqlServerStandIn
             if (msg.Contains("FOREIGN KEY constraint failed")) return new SqlError(547, "The statement conflicted with a FOREIGN KEY constraint. The statement has been terminated.");
             if ((m = Regex.Match(msg, "near \"(.*?)\": syntax error")).Success) return new SqlError(102, $"Incorrect syntax near '{m.Groups[1].Value}'.", 15);
             if (msg.Contains("syntax error")) return new SqlError(102, "Incorrect syntax near the end of the statement.", 15);
-            if (msg.Contains("database disk image is malformed") || msg.Contains("file is not a database")) return new SqlError(824, "SQL Server detected a logical consistency-based I/O error: " + msg, 24);
+            if (msg.Contains("database disk image is malformed") || msg.Contains("file is not a database")) return new SqlError(824, "SQL Server detected a logical consistency-based I/O error: " + msg);
             return new SqlError(50000, msg.Replace("\r", " ").Replace("\n", " "));
         }
 
