@@ -261,7 +261,9 @@ namespace DataRepairPro.Tests
             Call("BtnSqlConnect_Click", null, EventArgs.Empty);
             if (password != "master@123") return;
             WaitUntil(() => Log.Substring(from).Contains("Connected successfully"), "connection");
-            if (db != null) UseDatabase(db);
+            // Connecting selects the first database and loads its tables; that load ends first.
+            WaitUntil(() => Log.Substring(from).Contains("Loaded "), "tables of the first database");
+            if (db != null && OnUi(() => (string)Get<ComboBox>(Form, "cmbSqlDb").SelectedItem) != db) UseDatabase(db);
         }
 
         public void UseDatabase(string db)
