@@ -262,7 +262,7 @@ namespace DataRepairPro.Tests
             if (password != "master@123") return;
             WaitUntil(() => Log.Substring(from).Contains("Connected successfully"), "connection");
             // Connecting selects the first database and loads its tables; that load ends first.
-            WaitUntil(() => Log.Substring(from).Contains("Loaded "), "tables of the first database");
+            WaitUntil(() => Log.Substring(from).Contains("Loaded ") || Log.Substring(from).Contains("Error loading tables"), "tables of the first database");
             if (db != null && OnUi(() => (string)Get<ComboBox>(Form, "cmbSqlDb").SelectedItem) != db) UseDatabase(db);
         }
 
