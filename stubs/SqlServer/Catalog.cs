@@ -18,7 +18,7 @@ namespace SqlServerStandIn
     {
         static Session()
         {
-            foreach (var f in new[] { typeof(ObjectIdFn), typeof(ObjectNameFn), typeof(ObjectSchemaNameFn), typeof(DbIdFn), typeof(DbNameFn), typeof(ColumnPropertyFn), typeof(DateDiffFn), typeof(ServerPropertyFn), typeof(FilePropertyFn) })
+            foreach (var f in new[] { typeof(ObjectIdFn), typeof(ObjectNameFn), typeof(ObjectSchemaNameFn), typeof(DbIdFn), typeof(DbNameFn), typeof(ColumnPropertyFn), typeof(DateDiffFn), typeof(ServerPropertyFn), typeof(FilePropertyFn), typeof(DataLengthFn) })
                 SqliteFunction.RegisterFunction(f);
         }
 
@@ -31,6 +31,16 @@ namespace SqlServerStandIn
             { "INFORMATION_SCHEMA.KEY_COLUMN_USAGE", "CONSTRAINT_NAME NVARCHAR(128), TABLE_SCHEMA NVARCHAR(128), TABLE_NAME NVARCHAR(128), COLUMN_NAME NVARCHAR(128), ORDINAL_POSITION INT" },
             { "sys.foreign_keys", "name NVARCHAR(128), object_id INT, parent_object_id INT, referenced_object_id INT, type CHAR(2), type_desc NVARCHAR(60)" },
             { "sys.database_files", "file_id INT, name NVARCHAR(128), type TINYINT, type_desc NVARCHAR(60), physical_name NVARCHAR(260), size INT, max_size INT, growth INT, is_percent_growth BIT" },
+            { "sys.sysprocesses", "spid SMALLINT, status NCHAR(30), loginame NCHAR(128), hostname NCHAR(128), dbid SMALLINT, cmd NCHAR(32), cpu INT, login_time DATETIME" },
+            { "sys.dm_exec_requests", "session_id SMALLINT, status NVARCHAR(30), blocking_session_id SMALLINT, database_id SMALLINT, total_elapsed_time INT, wait_type NVARCHAR(60), cpu_time INT, sql_handle INT, statement_start_offset INT, statement_end_offset INT" },
+            { "sys.dm_exec_sql_text", "handle INT, text NVARCHAR(-1)" },
+            { "sys.server_principals", "name NVARCHAR(128), principal_id INT, sid NVARCHAR(100), type CHAR(1), type_desc NVARCHAR(60)" },
+            { "sys.database_principals", "name NVARCHAR(128), principal_id INT, type CHAR(1), type_desc NVARCHAR(60), sid NVARCHAR(100)" },
+            { "sys.indexes", "object_id INT, index_id INT, name NVARCHAR(128), type_desc NVARCHAR(60)" },
+            { "sys.dm_db_index_physical_stats", "object_id INT, index_id INT, index_type_desc NVARCHAR(60), avg_fragmentation_in_percent FLOAT, page_count BIGINT" },
+            { "sys.dm_db_missing_index_details", "index_handle INT, database_id SMALLINT, object_id INT, statement NVARCHAR(4000), equality_columns NVARCHAR(4000), inequality_columns NVARCHAR(4000), included_columns NVARCHAR(4000)" },
+            { "sys.dm_db_missing_index_groups", "index_group_handle INT, index_handle INT" },
+            { "sys.dm_db_missing_index_group_stats", "group_handle INT, user_seeks BIGINT, user_scans BIGINT, avg_user_impact FLOAT" },
             { "sys.tables", "name NVARCHAR(128), object_id INT, schema_id INT, type CHAR(2)" },
         };
 
@@ -56,6 +66,54 @@ namespace SqlServerStandIn
                     var me = server.Find(Database);
                     rows.Add(new object[] { 1, me.DataName, 0, "ROWS", me.Mdf, Pages(me.Mdf), -1, 8192, false });
                     rows.Add(new object[] { 2, me.LogName, 1, "LOG", me.Ldf, Pages(me.Ldf), 268435456, 8192, false });
+                    break;
+                case "sys.sysprocesses":
+                case "sys.dm_exec_requests":
+                case "sys.dm_exec_sql_text":
+                    List<Session> all;
+                    lock (server.Sessions) all = server.Sessions.ToList();
+                    foreach (var o in all)
+                    {
+                        string sql = o.CurrentSql;
+                        int dbid = server.Find(o.Database)?.Id ?? 0;
+                        if (view == "sys.sysprocesses") rows.Add(new object[] { o.Spid, sql != null ? "runnable" : "sleeping", o.Login, o.Host, dbid, sql != null ? "SELECT" : "AWAITING COMMAND", 0, o.LoginTime });
+                        else if (sql == null) continue;
+                        else if (view == "sys.dm_exec_sql_text") rows.Add(new object[] { o.Spid, sql });
+                        else
+                        {
+                            int blocker = o.WaitType == "LCK_M_X" ? all.Where(b => b != o && b.InTransaction && b.Database == o.Database).Select(b => b.Spid).FirstOrDefault() : 0;
+                            rows.Add(new object[] { o.Spid, o.WaitType != null ? "suspended" : "running", blocker, dbid, (int)(DateTime.Now - o.RequestStart).TotalMilliseconds, o.WaitType, 0, o.Spid, 0, -1 });
+                        }
+                    }
+                    break;
+                case "sys.server_principals":
+                    lock (server.Logins) rows.AddRange(server.Logins.Select((l, i) => new object[] { l.Key, i == 0 ? 1 : 256 + i, l.Value[1], "S", "SQL_LOGIN" }));
+                    break;
+                case "sys.database_principals":
+                    rows.Add(new object[] { "dbo", 1, "S", "SQL_USER", "0x01" });
+                    rows.Add(new object[] { "guest", 2, "S", "SQL_USER", "0x00" });
+                    rows.Add(new object[] { "INFORMATION_SCHEMA", 3, "S", "SQL_USER", null });
+                    rows.Add(new object[] { "sys", 4, "S", "SQL_USER", null });
+                    EnsureUsers();
+                    using (var c = new SqliteCommand("SELECT name, principal_id, sid FROM __sys_users ORDER BY principal_id", conn))
+                    using (var r = c.ExecuteReader()) while (r.Read()) rows.Add(new object[] { r.GetString(0), r.GetInt64(1), "S", "SQL_USER", r.IsDBNull(2) ? null : r.GetString(2) });
+                    break;
+                case "sys.indexes":
+                    rows.AddRange(Indexes().Select(x => x.Take(4).ToArray()));
+                    break;
+                case "sys.dm_db_index_physical_stats":
+                    rows.AddRange(PhysicalStats());
+                    break;
+                case "sys.dm_db_missing_index_details":
+                case "sys.dm_db_missing_index_groups":
+                case "sys.dm_db_missing_index_group_stats":
+                    List<MissingIndex> missing;
+                    lock (server.Missing) missing = server.Missing.Where(x => x.Database == Database && Tables.Contains(x.Table) && !Covered(x)).ToList();
+                    int me2 = server.Find(Database).Id;
+                    foreach (var x in missing)
+                        rows.Add(view.EndsWith("details") ? new object[] { x.Handle, me2, ObjectId(x.Table), $"[{Database}].[dbo].[{x.Table}]", x.Equality == "" ? null : x.Equality, x.Inequality == "" ? null : x.Inequality, null }
+                               : view.EndsWith("groups") ? new object[] { x.Handle, x.Handle }
+                               : new object[] { x.Handle, x.Seeks, x.Scans, 90.0 });
                     break;
                 case "sys.tables":
                     rows.AddRange(Tables.Select(t => new object[] { t, ObjectId(t), 1, "U" }));
@@ -317,6 +375,12 @@ namespace SqlServerStandIn
             if (!Convert.ToString(a[0]).Equals(db.DataName, StringComparison.OrdinalIgnoreCase)) return null;
             return Math.Max(1, Session.Pages(db.Mdf) - s.FreePages() * s.PageSize() / 8192);
         }
+    }
+
+    [SqliteFunction(Name = "DATALENGTH", Arguments = 1, FuncType = FunctionType.Scalar)]
+    internal class DataLengthFn : SqliteFunction
+    {
+        public override object Invoke(object[] a) { return a[0] == null || a[0] is DBNull ? null : a[0] is byte[] b ? b.Length : (object)(2L * Convert.ToString(a[0]).Length); }
     }
 
     [SqliteFunction(Name = "DATEDIFF", Arguments = 3, FuncType = FunctionType.Scalar)]

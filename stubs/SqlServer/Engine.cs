@@ -66,7 +66,7 @@ namespace SqlServerStandIn
 
         internal bool CheckLogin(string login, string password)
         {
-            return login.Equals("sa", StringComparison.OrdinalIgnoreCase) && password == SaPassword;
+            lock (Logins) return Logins.TryGetValue(login, out var l) && l[0] == password;
         }
 
         internal IEnumerable<Session> SessionsIn(string db)
@@ -123,6 +123,8 @@ namespace SqlServerStandIn
         internal void Batch(string sql, Dictionary<string, object> args, TdsWriter w, bool rpc)
         {
             Current = this;
+            CurrentSql = sql;
+            RequestStart = DateTime.Now;
             if (args != null) foreach (var a in args) Vars[a.Key] = a.Value;
             long last = 0;
             try
@@ -138,7 +140,7 @@ namespace SqlServerStandIn
                 if (rpc) { w.B(0x79); w.U32(0); }
                 w.Done(rpc ? 0xFE : 0xFD, 0x02, 0);
             }
-            finally { Vars.Clear(); }
+            finally { Vars.Clear(); CurrentSql = null; }
         }
 
         private void Run(string sql, TdsWriter w, bool rpc, ref long last)
@@ -200,7 +202,7 @@ namespace SqlServerStandIn
         private void Statement(string s, TdsWriter w, bool rpc)
         {
             Match m;
-            if (Maintenance(s, w, rpc)) return;
+            if (Maintenance(s, w, rpc) || Diagnostics(s, w, rpc)) return;
             if ((m = Regex.Match(s, @"^USE\s+(.+)$", I)).Success)
             {
                 string name = Unbracket(m.Groups[1].Value);
@@ -314,7 +316,13 @@ namespace SqlServerStandIn
             }
             if (Regex.IsMatch(s, @"^(SELECT|INSERT|UPDATE|DELETE|CREATE\s+TABLE|WITH)\b", I))
             {
-                var rows = Query(s, out var cols, out long affected);
+                bool write = Regex.IsMatch(s, @"^(INSERT|UPDATE|DELETE)\b", I);
+                if (write && server.SessionsIn(Database).Any(o => o != this && o.InTransaction)) WaitType = "LCK_M_X";
+                List<object[]> rows;
+                List<Column> cols;
+                long affected;
+                try { rows = Query(s, out cols, out affected); } finally { WaitType = null; }
+                NoteScans(s);
                 if (cols.Count > 0)
                 {
                     w.Columns(cols);
@@ -350,7 +358,7 @@ namespace SqlServerStandIn
         internal void RefreshTables()
         {
             Tables = new List<string>();
-            using (var c = new SqliteCommand("SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%' ORDER BY name", conn))
+            using (var c = new SqliteCommand("SELECT name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%' AND substr(name, 1, 6) <> '__sys_' ORDER BY name", conn))
             using (var r = c.ExecuteReader()) while (r.Read()) Tables.Add(r.GetString(0));
         }
 
@@ -617,6 +625,9 @@ namespace SqlServerStandIn
                 o.Add(x);
             }
             string sql = string.Concat(o.Select(z => z.Text));
+            // table-valued catalog functions: CROSS APPLY becomes a join on the handle; arguments of the others go
+            sql = Regex.Replace(sql, @"CROSS\s+APPLY\s+(""sys\.dm_exec_sql_text"")\s*\(([^)]*)\)\s+(\w+)", "JOIN $1 $3 ON $3.handle = $2", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"(""sys\.dm_db_index_physical_stats"")\s*\((?:[^()]|\([^()]*\))*\)", "$1");
             if (top != null) sql = sql.TrimEnd() + " LIMIT " + top;
             return sql;
         }

@@ -220,6 +220,8 @@ namespace SqlServerStandIn
             {
                 RefreshTables();
                 foreach (var t in Tables) Exec("REINDEX " + Q(t));
+                // the rebuilt indexes are laid out in order, as a rebuild does; a damaged file keeps its layout
+                try { Exec("VACUUM"); } catch (SqliteException) { }
                 Done(w, rpc, null);
                 return true;
             }

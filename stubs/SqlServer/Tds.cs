@@ -29,6 +29,7 @@ namespace SqlServerStandIn
             SaPassword = saPassword;
             Directory.CreateDirectory(dataFolder);
             LoadCatalog();
+            LoadLogins();
             listener = new TcpListener(IPAddress.IPv6Any, port);
             listener.Server.DualMode = true;
             listener.Start();
