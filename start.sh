@@ -6,6 +6,8 @@ for p in src stubs/Cashfree stubs/SqlServer stubs/Downloads; do dotnet build -v 
 BIN=src/bin/Debug/net48
 CASHFREE_PORT=${CASHFREE_PORT:-8089}
 DOWNLOAD_PORT=${DOWNLOAD_PORT:-8090}
+export PATH="$PWD/stubs/Printers/commands:$PATH"
+pgrep -x cupsd >/dev/null || cupsd || echo "CUPS could not be started (run as root); the printer resolver needs it" >&2
 listening() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 listening 1433 || { mono stubs/SqlServer/bin/Debug/net48/SqlServerStandIn.exe & sleep 2; }
 listening "$CASHFREE_PORT" || { mono stubs/Cashfree/bin/Debug/net48/CashfreeStandIn.exe "$CASHFREE_PORT" & sleep 1; }

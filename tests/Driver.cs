@@ -46,6 +46,10 @@ namespace DataRepairPro.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Home, "registry"));
+            Environment.SetEnvironmentVariable("USB_PRINTERS", Path.Combine(Home, "usb-printers.tsv"));
+            var repo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(repo.FullName, "stubs"))) repo = repo.Parent;
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(repo.FullName, "stubs", "Printers", "commands") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Directory.CreateDirectory(Path.Combine(Home, "config"));
             if (!Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData).StartsWith(Home)) throw new InvalidOperationException("per-user files would leave the temporary home");
             int port = FreePort();
