@@ -346,6 +346,8 @@ namespace DatabaseRecoverySuite
             split.Panel2.Controls.Add(pnlRight);
 
             this.Controls.Add(split);
+            // Docked last, so the Fill split takes only the space the header, menu and log leave.
+            split.BringToFront();
             split.SplitterDistance = 380;
 
 
