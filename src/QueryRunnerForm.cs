@@ -248,7 +248,8 @@ namespace DatabaseRecoverySuite
                         }
                         catch
                         {
-                            // Non-query — re-execute with NonQuery path
+                            // The reader failed: the statement runs once more as a non-query, and an error it
+                            // raises again reaches the outer catch.
                             using (SqlCommand cmd2 = new SqlCommand(sql, conn) { CommandTimeout = 0 })
                             {
                                 int affected = cmd2.ExecuteNonQuery();
