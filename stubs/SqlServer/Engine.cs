@@ -126,10 +126,9 @@ namespace SqlServerStandIn
             CurrentSql = sql;
             RequestStart = DateTime.Now;
             if (args != null) foreach (var a in args) Vars[a.Key] = a.Value;
-            long last = 0;
             try
             {
-                Run(sql, w, rpc, ref last);
+                Run(sql, w, rpc);
                 if (rpc) { w.B(0x79); w.U32(0); }
                 w.Done(rpc ? 0xFE : 0xFD, 0, 0);
             }
@@ -143,7 +142,7 @@ namespace SqlServerStandIn
             finally { Vars.Clear(); CurrentSql = null; }
         }
 
-        private void Run(string sql, TdsWriter w, bool rpc, ref long last)
+        private void Run(string sql, TdsWriter w, bool rpc)
         {
             foreach (var stmt in Split(sql))
                 Statement(stmt, w, rpc);
@@ -231,8 +230,7 @@ namespace SqlServerStandIn
             }
             if ((m = Regex.Match(s, @"^EXEC(?:UTE)?\s+sp_executesql\s+(.+)$", I)).Success)
             {
-                long l = 0;
-                Run(Arg(m.Groups[1].Value), w, true, ref l);
+                Run(Arg(m.Groups[1].Value), w, true);
                 return;
             }
             if ((m = Regex.Match(s, @"^EXEC(?:UTE)?\s+sp_rename\s+([^,]+),\s*([^,]+)$", I)).Success)
@@ -329,7 +327,7 @@ namespace SqlServerStandIn
                     foreach (var r in rows) w.Row(cols, r);
                     Done(w, rpc, rows.Count);
                 }
-                else if (Regex.IsMatch(s, @"^(INSERT|UPDATE|DELETE)\b", I)) Done(w, rpc, affected, 0xC3);
+                else if (write) Done(w, rpc, affected, 0xC3);
                 else Done(w, rpc, null);
                 return;
             }
@@ -576,7 +574,7 @@ namespace SqlServerStandIn
                 }
                 if (up == "GETDATE" || up == "SYSDATETIME" || up == "CURRENT_TIMESTAMP")
                 {
-                    if (up != "CURRENT_TIMESTAMP") { int c1 = n1; k = next(c1); }
+                    if (up != "CURRENT_TIMESTAMP") k = next(n1);
                     o.Add(new Tok { Kind = 'i', Text = "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))" });
                     continue;
                 }

@@ -307,7 +307,6 @@ namespace SqlServerStandIn
                 return Encoding.Unicode.GetString(m, off, len * 2);
             };
             packetSize = Math.Max(512, Math.Min(32767, BitConverter.ToInt32(m, 8)));
-            if (packetSize == 0) packetSize = 4096;
             Host = field(36); Login = field(40);
             int poff = BitConverter.ToUInt16(m, 44), plen = BitConverter.ToUInt16(m, 46) * 2;
             var pw = new byte[plen];
