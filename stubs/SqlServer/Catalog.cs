@@ -122,10 +122,12 @@ namespace SqlServerStandIn
                     rows.AddRange(ForeignKeys().Select(f => new object[] { f.Name, ObjectId("fk:" + f.Name), ObjectId(f.Table), ObjectId(f.RefTable), "F", "FOREIGN_KEY_CONSTRAINT" }));
                     break;
                 default:
+                    var foreignKeys = view == "INFORMATION_SCHEMA.TABLE_CONSTRAINTS" ? ForeignKeys() : null;
                     foreach (var t in Tables)
                     {
                         string pkName = PrimaryKeyName(t);
-                        foreach (var c in TableInfo(t))
+                        var info = TableInfo(t);
+                        foreach (var c in info)
                         {
                             if (view == "INFORMATION_SCHEMA.COLUMNS")
                             {
@@ -137,8 +139,8 @@ namespace SqlServerStandIn
                         }
                         if (view == "INFORMATION_SCHEMA.TABLE_CONSTRAINTS")
                         {
-                            if (TableInfo(t).Any(c => c.Pk > 0)) rows.Add(new object[] { Database, "dbo", pkName, Database, "dbo", t, "PRIMARY KEY" });
-                            foreach (var f in ForeignKeys().Where(f => f.Table == t)) rows.Add(new object[] { Database, "dbo", f.Name, Database, "dbo", t, "FOREIGN KEY" });
+                            if (info.Any(c => c.Pk > 0)) rows.Add(new object[] { Database, "dbo", pkName, Database, "dbo", t, "PRIMARY KEY" });
+                            foreach (var f in foreignKeys.Where(f => f.Table == t)) rows.Add(new object[] { Database, "dbo", f.Name, Database, "dbo", t, "FOREIGN KEY" });
                         }
                     }
                     break;

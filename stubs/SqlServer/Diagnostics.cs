@@ -247,13 +247,13 @@ namespace SqlServerStandIn
             foreach (var ix in Indexes())
             {
                 var leaves = new List<long>();
-                using (var c = new SqliteCommand("SELECT pageno FROM dbstat WHERE name = @n AND pagetype = 'leaf' ORDER BY path", conn))
+                long pages = 0;
+                using (var c = new SqliteCommand("SELECT pageno, pagetype FROM dbstat WHERE name = @n ORDER BY path", conn))
                 {
                     c.Parameters.AddWithValue("@n", (string)ix[4]);
-                    using (var r = c.ExecuteReader()) while (r.Read()) leaves.Add(r.GetInt64(0));
+                    using (var r = c.ExecuteReader())
+                        while (r.Read()) { pages++; if (r.GetString(1) == "leaf") leaves.Add(r.GetInt64(0)); }
                 }
-                long pages;
-                using (var c = new SqliteCommand("SELECT count(*) FROM dbstat WHERE name = @n", conn)) { c.Parameters.AddWithValue("@n", (string)ix[4]); pages = Convert.ToInt64(c.ExecuteScalar()); }
                 int breaks = Enumerable.Range(1, Math.Max(0, leaves.Count - 1)).Count(k => leaves[k] != leaves[k - 1] + 1);
                 rows.Add(new object[] { ix[0], ix[1], ix[3], leaves.Count > 1 ? breaks * 100.0 / leaves.Count : 0.0, pages });
             }
@@ -266,7 +266,8 @@ namespace SqlServerStandIn
             var list = new List<object[]>();
             foreach (var t in Tables)
             {
-                bool rowidKey = TableInfo(t).Count(c => c.Pk > 0) == 1 && TableInfo(t).Any(c => c.Pk > 0 && c.Type.Equals("INTEGER", StringComparison.OrdinalIgnoreCase));
+                var key = TableInfo(t).Where(c => c.Pk > 0).ToList();
+                bool rowidKey = key.Count == 1 && key[0].Type.Equals("INTEGER", StringComparison.OrdinalIgnoreCase);
                 list.Add(new object[] { ObjectId(t), rowidKey ? 1 : 0, rowidKey ? PrimaryKeyName(t) : null, rowidKey ? "CLUSTERED INDEX" : "HEAP", t });
                 int id = 2;
                 using (var c = new SqliteCommand("SELECT name FROM sqlite_master WHERE type = 'index' AND tbl_name = @t ORDER BY name", conn))

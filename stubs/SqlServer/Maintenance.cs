@@ -399,7 +399,7 @@ namespace SqlServerStandIn
                     using (var r = cmd.ExecuteReader()) while (r.Read()) cols.Add(Q(r.GetString(1)));
                     string list = string.Join(",", cols);
                     long kept = 0, lost = 0, max = 0;
-                    try { using (var cmd = new SqliteCommand($"SELECT max(rowid) FROM {Q(obj[1])}", src)) max = Convert.ToInt64(cmd.ExecuteScalar() is DBNull ? 0 : cmd.ExecuteScalar()); }
+                    try { using (var cmd = new SqliteCommand($"SELECT max(rowid) FROM {Q(obj[1])}", src)) { var top = cmd.ExecuteScalar(); max = top is DBNull ? 0 : Convert.ToInt64(top); } }
                     catch (SqliteException) { max = 100000; }
                     using (var tx = dst.BeginTransaction())
                     {
