@@ -124,10 +124,13 @@ namespace DatabaseRecoverySuite
                     string cfg = $@"{{""server"": ""{J(normalizedServer)}"", ""database"": ""{J(_activeDb)}"", ""user"": ""{J(_user)}"", ""password"": ""{J(_pass)}"", ""label"": ""{J(_activeDb)}""}}";
                     File.WriteAllText(config, cfg);
 
-                    // The config has already been written by this point, so it stays on disk even
-                    // when the engine is missing.
+                    // The config holds the password, so it is deleted as soon as the engine has
+                    // read it, and at once when the engine is missing.
                     if (!File.Exists(exe))
+                    {
+                        File.Delete(config);
                         return "ERROR: DataRepairProEngine.exe not found at:\n" + exe + "\n\nPlease rebuild the project so the engine is copied to the output directory.";
+                    }
 
                     // Step 1: Run analysis → writes bi_results.json
                     var psi1 = new ProcessStartInfo {
@@ -144,8 +147,10 @@ namespace DatabaseRecoverySuite
                     var outTask1 = p1.StandardOutput.ReadToEndAsync();
                     var errTask1 = p1.StandardError.ReadToEndAsync();
                     p1.WaitForExit();
+                    File.Delete(config);
                     string output1 = outTask1.Result;
                     string error1  = errTask1.Result;
+                    p1.Dispose();
 
                     // Success is judged only by whether the output file exists. The engine's exit
                     // code is never checked.
@@ -165,6 +170,7 @@ namespace DatabaseRecoverySuite
                     p2.WaitForExit();
                     string output2 = outTask2.Result;
                     string error2  = errTask2.Result;
+                    p2.Dispose();
 
                     if (!System.IO.File.Exists(html))
                         return "ERROR: HTML build failed. Engine output:\n" + output2 + "\n" + error2;

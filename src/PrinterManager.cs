@@ -391,12 +391,13 @@ namespace DatabaseRecoverySuite
                 {
                     foreach (ManagementObject p in c)
                     {
-                        // Success here means the WMI call completed without throwing.
+                        // Success here means the WMI call completed and returned 0.
                         var r = p.InvokeMethod("CancelAllJobs", null, null);
                         p.Dispose();
-                        message = "Cancelled all jobs on " + printerName;
-                        L(message);
-                        return true;
+                        uint code = Convert.ToUInt32(r["ReturnValue"]);
+                        message = code == 0 ? "Cancelled all jobs on " + printerName : "Could not cancel jobs on " + printerName + " (error " + code + ").";
+                        L(message, code != 0);
+                        return code == 0;
                     }
                 }
             }
@@ -415,9 +416,10 @@ namespace DatabaseRecoverySuite
                     {
                         var r = p.InvokeMethod("SetDefaultPrinter", null, null);
                         p.Dispose();
-                        message = printerName + " is now the default printer.";
-                        L(message);
-                        return true;
+                        uint code = Convert.ToUInt32(r["ReturnValue"]);
+                        message = code == 0 ? printerName + " is now the default printer." : "Could not set " + printerName + " as default (error " + code + ").";
+                        L(message, code != 0);
+                        return code == 0;
                     }
                 }
             }
@@ -437,7 +439,7 @@ namespace DatabaseRecoverySuite
                     {
                         // Resume and clearing WorkOffline are tried independently. Either one
                         // succeeding counts as progress, and every matching printer is processed.
-                        try { p.InvokeMethod("Resume", null, null); didSomething = true; } catch { }
+                        try { if (Convert.ToUInt32(p.InvokeMethod("Resume", null, null)["ReturnValue"]) == 0) didSomething = true; } catch { }
                         try { p["WorkOffline"] = false; p.Put(); didSomething = true; } catch { }
                         p.Dispose();
                     }
@@ -545,8 +547,9 @@ namespace DatabaseRecoverySuite
         /// </summary>
         private static int AsInt(object o) { try { return o == null ? 0 : Convert.ToInt32(o); } catch { return 0; } }
         /// <summary>
-        /// Backslashes are doubled because WQL string literals treat backslash as an escape.
+        /// Backslashes are doubled and quotes escaped with one, because WQL string literals treat
+        /// backslash as the escape.
         /// </summary>
-        private static string Esc(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("'", "''"); }
+        private static string Esc(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'"); }
     }
 }

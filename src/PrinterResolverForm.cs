@@ -223,6 +223,8 @@ namespace DatabaseRecoverySuite
             body.Controls.Add(logPanel, 0, 1);
 
             this.Controls.Add(body);
+            // Docked last, so the Fill body takes only the space the toolbar leaves.
+            body.BringToFront();
         }
 
         // ==================== Actions ====================

@@ -166,7 +166,10 @@ namespace DatabaseRecoverySuite
             if (!string.IsNullOrEmpty(this._activeDb) && cmbDb.Items.Contains(this._activeDb))
                 cmbDb.SelectedItem = this._activeDb;
             else if (cmbDb.Items.Count > 0)
+            {
                 cmbDb.SelectedIndex = 0;
+                this._activeDb = cmbDb.SelectedItem.ToString();
+            }
 
             cmbDb.SelectedIndexChanged += (s, e) =>
             {
@@ -246,10 +249,12 @@ namespace DatabaseRecoverySuite
                             lblStatus.ForeColor = Color.FromArgb(16, 100, 50);
                             _log(string.Format("Query OK: {0} rows in {1}ms", dt.Rows.Count, sw.ElapsedMilliseconds), false);
                         }
-                        catch
+                        catch (Exception ex) when (!(ex is SqlException))
                         {
-                            // The reader failed: the statement runs once more as a non-query, and an error it
-                            // raises again reaches the outer catch.
+                            // The reader failed: the statement runs once more as a non-query, and an
+                            // error it raises again reaches the outer catch. A server error skips
+                            // this and reaches the outer catch as raised, so the statements the
+                            // batch already ran are not run again.
                             using (SqlCommand cmd2 = new SqlCommand(sql, conn) { CommandTimeout = 0 })
                             {
                                 int affected = cmd2.ExecuteNonQuery();
@@ -507,9 +512,11 @@ namespace DatabaseRecoverySuite
                     int runStart = -1;
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-                    for (int i = 0; i < bytesRead; i++)
+                    // One step past the chunk ends a pending run, so a run at the end of the
+                    // chunk or of the file is listed too.
+                    for (int i = 0; i <= bytesRead; i++)
                     {
-                        byte b = buffer[i];
+                        byte b = i < bytesRead ? buffer[i] : (byte)1;
                         // Standard ASCII printable characters (32 to 126)
                         if (b >= 32 && b <= 126)
                         {

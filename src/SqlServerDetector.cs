@@ -24,9 +24,11 @@ namespace DatabaseRecoverySuite
             }
             try
             {
-                var sc = new ServiceController("MSSQL$SQLEXPRESS");
-                var status = sc.Status;
-                return true;
+                using (var sc = new ServiceController("MSSQL$SQLEXPRESS"))
+                {
+                    var status = sc.Status;
+                    return true;
+                }
             }
             catch { }
             try
@@ -78,8 +80,8 @@ namespace DatabaseRecoverySuite
         {
             try
             {
-                var sc = new ServiceController("MSSQL$SQLEXPRESS");
-                return sc.Status == ServiceControllerStatus.Running;
+                using (var sc = new ServiceController("MSSQL$SQLEXPRESS"))
+                    return sc.Status == ServiceControllerStatus.Running;
             }
             catch { return false; }
         }

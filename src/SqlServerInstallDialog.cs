@@ -241,6 +241,11 @@ namespace DatabaseRecoverySuite
                 {
                     SetPhase2Status("Skipped by user.");
                 }
+                else
+                {
+                    SetPhase2Status("✓ SSMS already installed.");
+                    SetBar(_pbPhase2, 100);
+                }
             }
 
             // Either file may be missing when its phase was skipped. Delete errors are swallowed

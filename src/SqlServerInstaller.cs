@@ -77,7 +77,7 @@ namespace DatabaseRecoverySuite
         {
             try
             {
-                var sc = new ServiceController("MSSQL$SQLEXPRESS");
+                using (var sc = new ServiceController("MSSQL$SQLEXPRESS"))
                 if (sc.Status != ServiceControllerStatus.Running)
                 {
                     sc.Start();
@@ -92,14 +92,16 @@ namespace DatabaseRecoverySuite
             OnStatus("Restarting SQL Server service...");
             try
             {
-                var sc = new ServiceController("MSSQL$SQLEXPRESS");
-                if (sc.Status == ServiceControllerStatus.Running)
+                using (var sc = new ServiceController("MSSQL$SQLEXPRESS"))
                 {
-                    sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+                    if (sc.Status == ServiceControllerStatus.Running)
+                    {
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+                    }
+                    sc.Start();
+                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(90));
                 }
-                sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(90));
             }
             catch { }
         }

@@ -225,7 +225,16 @@ namespace DatabaseRecoverySuite
 </body>
 </html>";
             // Setting DocumentText loads the string as a document in the control. The links in the
-            // table of contents jump within that same document.
+            // table of contents would navigate to about:blank#id, so they scroll to the heading
+            // within that same document instead.
+            browser.Navigating += (s, e) =>
+            {
+                if (e.Url.AbsoluteUri.StartsWith("about:blank#"))
+                {
+                    e.Cancel = true;
+                    browser.Document.GetElementById(e.Url.Fragment.Substring(1))?.ScrollIntoView(true);
+                }
+            };
             browser.DocumentText = html;
         }
     }

@@ -35,6 +35,7 @@ INSERT INTO Tables ([No]) VALUES (1);");
                 Assert.Contains("top: Dosa (2), Idli (1)", page);
                 Assert.Contains("Price decimal 0 3 min 40 · max 90 · avg 70", page);
                 Assert.Contains("\"tablesByRows\":[{\"table\":\"dbo.Dishes\",\"rows\":3},{\"table\":\"dbo.Tables\",\"rows\":1}]", File.ReadAllText(Path.Combine(AppDir, "bi_results.json")));
+                Assert.False(File.Exists(Path.Combine(AppDir, "db_config.json")), "the config with the password is deleted");
             }
         }
 

@@ -37,6 +37,7 @@ namespace DataRepairPro.Tests
                 d.License();
                 d.Call("OpenPrinterResolver");
                 var f = Driver.WaitFor<PrinterResolverForm>();
+                Assert.True(Driver.OnUi(() => f.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Top).Bottom == f.Controls.OfType<TableLayoutPanel>().Single().Top), "the body starts below the toolbar");
                 Driver.WaitUntil(() => Driver.All(f).OfType<DataGridView>().First().Rows.Cast<DataGridViewRow>().Any(r => ((string)r.Cells[0].Value).EndsWith("PDF")), "CUPS printers");
                 Driver.WaitUntil(() => Driver.All(f).OfType<ListBox>().First().Items.Cast<string>().Any(i => i.StartsWith("HP_LaserJet_1020  →  USB001")), "USB device");
             }

@@ -162,7 +162,7 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
         [Fact]
         public void QueryRunnerShowsRowsAffectedCountsAndErrors()
         {
-            using (var d = Open(out _))
+            using (var d = Open(out string db))
             {
                 d.Call("OpenQueryRunner");
                 var runner = Driver.WaitForm(f => f.Text.Contains("SQL Query Runner"), "query runner");
@@ -177,9 +177,26 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
                 Assert.StartsWith("✅ 3 rows", run("SELECT TOP 5 [Name] + N' / ' + [City] AS Who FROM dbo.Customers ORDER BY Id"));
                 Assert.Equal("Asha / Pune", Driver.OnUi(() => Driver.All(runner).OfType<DataGridView>().First().Rows[0].Cells[0].Value));
                 Assert.StartsWith("✅ 2 row(s) affected", run("UPDATE dbo.Customers SET City = N'Mumbai' WHERE Name = N'Asha'"));
-                Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = "SELECT * FROM dbo.Nowhere");
+                Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = "INSERT INTO dbo.Customers ([Name]) VALUES (N'Once'); SELECT * FROM dbo.Nowhere");
                 Driver.Click(runner, "Execute");
                 Assert.Contains("Invalid object name 'Nowhere'.", Driver.Answer("Invalid object"));
+                Assert.Equal(1, Driver.Exec(db, "SELECT COUNT(*) FROM dbo.Customers WHERE Name = N'Once'"));
+            }
+        }
+
+        [Fact]
+        public void QueryRunnerRunsInTheDatabaseItShowsWhenTheActiveOneIsOffline()
+        {
+            using (var d = Open(out string db))
+            {
+                Driver.Exec("master", $"ALTER DATABASE [{db}] SET OFFLINE");
+                d.Call("OpenQueryRunner");
+                var runner = Driver.WaitForm(f => f.Text.Contains("SQL Query Runner"), "query runner");
+                Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = "SELECT DB_NAME() AS Db");
+                Driver.Click(runner, "Execute");
+                Driver.WaitUntil(() => Driver.All(runner).OfType<DataGridView>().First().Rows.Count == 1, "query result");
+                Assert.Equal(Driver.OnUi(() => Driver.All(runner).OfType<ComboBox>().First().SelectedItem), Driver.OnUi(() => Driver.All(runner).OfType<DataGridView>().First().Rows[0].Cells[0].Value));
+                Driver.Exec("master", $"ALTER DATABASE [{db}] SET ONLINE");
             }
         }
     

@@ -30,7 +30,7 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class ManagementObject : IDisposable
+    public class ManagementBaseObject
     {
         internal readonly Dictionary<string, object> Props = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -39,20 +39,26 @@ namespace System.Management
             get { return Props.TryGetValue(propertyName, out var v) ? v : null; }
             set { Props[propertyName] = value; }
         }
+    }
 
+    public class ManagementObject : ManagementBaseObject, IDisposable
+    {
         private string Queue => (string)Props["Name"];
 
-        /// <summary>Win32_Printer's CancelAllJobs, SetDefaultPrinter and Resume.</summary>
-        public object InvokeMethod(string methodName, object inParameters, object options)
+        /// <summary>Win32_Printer's CancelAllJobs, SetDefaultPrinter and Resume; ReturnValue is the CUPS command's exit code.</summary>
+        public ManagementBaseObject InvokeMethod(string methodName, object inParameters, object options)
         {
+            int code;
             switch (methodName)
             {
-                case "CancelAllJobs": Wmi.Run("cancel", "-a", Queue); break;
-                case "SetDefaultPrinter": Wmi.Run("lpadmin", "-d", Queue); break;
-                case "Resume": Wmi.Run("cupsenable", Queue); Wmi.Run("cupsaccept", Queue); break;
+                case "CancelAllJobs": Wmi.Run("cancel", new[] { "-a", Queue }, out code); break;
+                case "SetDefaultPrinter": Wmi.Run("lpadmin", new[] { "-d", Queue }, out code); break;
+                case "Resume": Wmi.Run("cupsenable", new[] { Queue }, out code); if (code == 0) Wmi.Run("cupsaccept", new[] { Queue }, out code); break;
                 default: throw new NotSupportedException(methodName);
             }
-            return null;
+            var result = new ManagementBaseObject();
+            result["ReturnValue"] = (uint)code;
+            return result;
         }
 
         /// <summary>Writes WorkOffline back: an offline printer is a disabled CUPS queue.</summary>
@@ -67,20 +73,29 @@ namespace System.Management
     {
         internal static string Run(string exe, params string[] args)
         {
+            string output = Run(exe, args, out int code, out string error);
+            if (code != 0 && !(exe == "lpstat" && error.Contains("No destinations"))) throw new ManagementException(exe + ": " + error.Trim());
+            return output;
+        }
+
+        internal static string Run(string exe, string[] args, out int code) { return Run(exe, args, out code, out _); }
+
+        private static string Run(string exe, string[] args, out int code, out string error)
+        {
             var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi))
             {
                 string output = p.StandardOutput.ReadToEnd();
-                string error = p.StandardError.ReadToEnd();
+                error = p.StandardError.ReadToEnd();
                 p.WaitForExit();
-                if (p.ExitCode != 0 && !(exe == "lpstat" && error.Contains("No destinations"))) throw new ManagementException(exe + ": " + error.Trim());
+                code = p.ExitCode;
                 return output;
             }
         }
 
         internal static List<ManagementObject> Query(string wql)
         {
-            var m = Regex.Match(wql, @"FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'?((?:[^']|'')*?)'?\s*)?$", RegexOptions.IgnoreCase);
+            var m = Regex.Match(wql, @"FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'?((?:[^'\\]|\\.)*?)'?\s*)?$", RegexOptions.IgnoreCase);
             if (!m.Success) throw new ManagementException("Invalid query");
             List<ManagementObject> all;
             switch (m.Groups[1].Value.ToLowerInvariant())
@@ -91,7 +106,7 @@ namespace System.Management
                 default: throw new ManagementException("Invalid class");
             }
             if (!m.Groups[2].Success) return all;
-            string value = m.Groups[3].Value.Replace("''", "'").Replace("\\\\", "\\");
+            string value = Regex.Replace(m.Groups[3].Value, @"\\(.)", "$1");
             return all.Where(o => string.Equals(Convert.ToString(o[m.Groups[2].Value]), value, StringComparison.OrdinalIgnoreCase)).ToList();
         }
 
