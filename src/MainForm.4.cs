@@ -79,7 +79,7 @@ namespace DatabaseRecoverySuite
                                 {
                                     // The bracketed name is also placed inside an N'' literal, so
                                     // single quotes are doubled on top of the bracket escaping.
-                                    string dbccSql = string.Format(@"DBCC CHECKTABLE (N'{0}') WITH ALL_ERRORMSGS", schTStr.Replace("'", "''"));
+                                    string dbccSql = string.Format(@"DBCC CHECKTABLE (N'{0}') WITH ALL_ERRORMSGS, NO_INFOMSGS", schTStr.Replace("'", "''"));
                                     LongCmd(dbccSql, conn).ExecuteNonQuery();
                                 }
                                 finally
@@ -93,7 +93,8 @@ namespace DatabaseRecoverySuite
 
                                 // A table is marked corrupt when any message text contains "error"
                                 // or "corrupt", compared case-insensitively. No other part of the
-                                // message is examined.
+                                // message is examined. NO_INFOMSGS keeps out the summary lines that
+                                // a healthy table also prints, which speak of "0 errors".
                                 bool isCorrupt = dbccOutput.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                                  dbccOutput.IndexOf("corrupt", StringComparison.OrdinalIgnoreCase) >= 0;
                                 statusMap[table] = isCorrupt ? "CORRUPT: " + dbccOutput.Trim() : "Healthy";
@@ -447,7 +448,7 @@ namespace DatabaseRecoverySuite
                 inputForm.Controls.Add(txtName); inputForm.Controls.Add(btnOk); inputForm.Controls.Add(lblPrompt);
                 inputForm.AcceptButton = btnOk;
 
-                if (inputForm.ShowDialog() == DialogResult.OK)
+                using (inputForm) if (inputForm.ShowDialog() == DialogResult.OK)
                 {
                     string newName = txtName.Text.Trim();
                     // Nothing is run when the trimmed name is empty or matches either the full old
@@ -568,9 +569,12 @@ namespace DatabaseRecoverySuite
                         {
                             conn.Open();
                             // Subscribe to progress messages
+                            string failure = "";
                             SqlInfoMessageEventHandler infoHandler = (s, ev) =>
                             {
-                                // SQL Server emits: "N percent processed."
+                                // SQL Server emits: "N percent processed." An error comes this way
+                                // too and is raised once the command returns.
+                                foreach (SqlError er in ev.Errors) if (er.Class > 10) failure += er.Message + "\n";
                                 string msg = ev.Message;
                                 int pct = 0;
                                 // The regex takes every number followed by "percent", and the last
@@ -601,6 +605,7 @@ namespace DatabaseRecoverySuite
                             try
                             {
                                 backupCmd.ExecuteNonQuery();
+                                if (failure != "") throw new Exception(failure.Trim());
                             }
                             finally
                             {

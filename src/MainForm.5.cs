@@ -70,8 +70,10 @@ namespace DatabaseRecoverySuite
                     dlg.Controls.Add(btnCancel);
                     dlg.AcceptButton = btnOk;
 
-                    if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                    bool start = dlg.ShowDialog(this) == DialogResult.OK;
                     string targetDb = txtName.Text.Trim();
+                    dlg.Dispose();
+                    if (!start) return;
                     // An empty or whitespace-only name ends the operation without a message.
                     if (string.IsNullOrEmpty(targetDb)) return;
 
@@ -183,9 +185,13 @@ namespace DatabaseRecoverySuite
                                     UpdateProgress(10, "Restoring database — this may take several minutes...")));
 
                                 // ── Step 2: restore ──
+                                string failure = "";
                                 SqlInfoMessageEventHandler infoHandler =
                                     (s, ev) =>
                                     {
+                                        // An error comes this way too and is raised after the
+                                        // database is set back to MULTI_USER.
+                                        foreach (SqlError er in ev.Errors) if (er.Class > 10) failure += er.Message + "\n";
                                         // STATS = 5 makes the server send "N percent processed"
                                         // messages. The loop keeps the last number in the message
                                         // and maps 1–100 onto the bar's 10–95 range. For example,
@@ -206,7 +212,8 @@ namespace DatabaseRecoverySuite
                                         }
                                     };
                                 // While this is true, errors of severity 16 or lower arrive
-                                // through InfoMessage instead of being raised as SqlException. The
+                                // through InfoMessage instead of being raised as SqlException, so
+                                // the handler keeps them for the throw after the command. The
                                 // finally block sets it back so later commands on this connection
                                 // raise errors again.
                                 conn.FireInfoMessageEventOnUserErrors = true;
@@ -273,6 +280,7 @@ namespace DatabaseRecoverySuite
                                         .ExecuteNonQuery();
                                 }
                                 catch { /* non-fatal */ }
+                                if (failure != "") throw new Exception(failure.Trim());
                             }
 
                             this.Invoke(new Action(() =>
@@ -640,12 +648,15 @@ namespace DatabaseRecoverySuite
 
             // Cancel returns null, and OK with nothing checked returns an empty list. Callers
             // treat both as "do nothing".
-            if (dlg.ShowDialog(this) != DialogResult.OK) return null;
+            using (dlg)
+            {
+                if (dlg.ShowDialog(this) != DialogResult.OK) return null;
 
-            var selected = new List<string>();
-            foreach (var item in clb.CheckedItems)
-                selected.Add(item.ToString());
-            return selected;
+                var selected = new List<string>();
+                foreach (var item in clb.CheckedItems)
+                    selected.Add(item.ToString());
+                return selected;
+            }
         }
 
         // ════════════════════════════════════════════════════════════════

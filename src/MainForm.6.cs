@@ -195,14 +195,16 @@ namespace DatabaseRecoverySuite
 
                         while (adr.Read())
                         {
-                            // Every value is sent as its ToString text in the current culture, and
-                            // SQL Server converts it to the column type on insert. Index i must
-                            // mean the same column in adr and colNames. This relies on SELECT *
-                            // and the sorted schema both following ordinal position.
+                            // Every value but binary data is sent as its ToString text in the
+                            // current culture, and SQL Server converts it to the column type on
+                            // insert; bytes go as VarBinary. Index i must mean the same column in
+                            // adr and colNames. This relies on SELECT * and the sorted schema both
+                            // following ordinal position.
                             for (int i = 0; i < colNames.Count; i++)
                             {
-                                si.Parameters[i].Value = adr.IsDBNull(i) ? (object)DBNull.Value
-                                    : adr.GetValue(i).ToString();
+                                object v = adr.GetValue(i);
+                                if (v is byte[]) si.Parameters[i].SqlDbType = SqlDbType.VarBinary;
+                                si.Parameters[i].Value = adr.IsDBNull(i) || v is byte[] ? v : v.ToString();
                             }
                             // A row that fails to insert is skipped without logging, and the copy
                             // continues.
@@ -327,7 +329,7 @@ namespace DatabaseRecoverySuite
                         {
                             mConn.Open();
                             var checkCmd = LongCmd(
-                                $@"DBCC CHECKDB (N'{sqlActiveDb.Replace("'", "''")}') WITH ALL_ERRORMSGS", mConn);
+                                $@"DBCC CHECKDB (N'{sqlActiveDb.Replace("'", "''")}') WITH ALL_ERRORMSGS, NO_INFOMSGS", mConn);
                             string checkErrors = "";
                             SqlInfoMessageEventHandler h1 = (s, ev) => { checkErrors += ev.Message + "\n"; };
                             // With FireInfoMessageEventOnUserErrors set, errors of severity 16 or
@@ -341,9 +343,9 @@ namespace DatabaseRecoverySuite
                             catch (Exception ex) { checkErrors += ex.Message + "\n"; }
                             finally { mConn.InfoMessage -= h1; mConn.FireInfoMessageEventOnUserErrors = false; }
 
-                            // Any text received at all, informational lines included, makes
-                            // checkErrors non-empty. The result only changes the message; steps 2
-                            // to 7 run either way.
+                            // With NO_INFOMSGS only findings and errors make checkErrors
+                            // non-empty. The result only changes the message; steps 2 to 7 run
+                            // either way.
                             UpdateProgress(25, string.IsNullOrEmpty(checkErrors) ? "Integrity check passed." : "Integrity errors detected. Proceeding with repairs.");
                             if (!string.IsNullOrEmpty(checkErrors)) AddLog("DBCC CHECKDB Output:\n" + checkErrors.Trim(), true);
 
@@ -385,7 +387,7 @@ namespace DatabaseRecoverySuite
                                     // 5. REPAIR: Run DBCC CHECKDB REPAIR_REBUILD
                                     UpdateProgress(60, "Running DBCC CHECKDB with REPAIR_REBUILD...");
                                     var repCmd = LongCmd(
-                                        $@"DBCC CHECKDB (N'{sqlActiveDb.Replace("'", "''")}', REPAIR_REBUILD) WITH ALL_ERRORMSGS", mConn);
+                                        $@"DBCC CHECKDB (N'{sqlActiveDb.Replace("'", "''")}', REPAIR_REBUILD) WITH ALL_ERRORMSGS, NO_INFOMSGS", mConn);
                                     string repairErrors = "";
                                     SqlInfoMessageEventHandler h2 = (s, ev) => { repairErrors += ev.Message + "\n"; };
                                     mConn.FireInfoMessageEventOnUserErrors = true;
@@ -517,7 +519,7 @@ namespace DatabaseRecoverySuite
             dlg.AcceptButton = ok;
             // Returns the trimmed text on OK or Enter, which can be an empty string. Returns null
             // on Cancel or when the dialog is closed.
-            return dlg.ShowDialog(this) == DialogResult.OK ? txt.Text.Trim() : null;
+            using (dlg) return dlg.ShowDialog(this) == DialogResult.OK ? txt.Text.Trim() : null;
         }
 
         private void ShowError(Exception ex, string context = "")
@@ -586,7 +588,7 @@ namespace DatabaseRecoverySuite
             // The grid is added before the bar so the bottom bar docks first and the Fill grid
             // takes the remaining space. In the reverse order the grid would extend under the bar.
             dlg.Controls.Add(grid); dlg.Controls.Add(bar);
-            dlg.ShowDialog(this);
+            using (dlg) dlg.ShowDialog(this);
         }
 
         // Safe accessor helpers

@@ -93,16 +93,16 @@ namespace DatabaseRecoverySuite
                 if (string.IsNullOrEmpty(dbName) || string.IsNullOrEmpty(mdfPath)) { MessageBox.Show("Database name and MDF path are required.", "Validation", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                 try
                 {
-                    // With no LDF given, old log files beside the MDF are deleted before the
-                    // rebuild. For C:\Data\Sales.mdf this removes C:\Data\Sales_log.ldf and
-                    // C:\Data\Sales.ldf. A file that cannot be deleted is left in place and the
-                    // attach still goes ahead.
+                    // With no LDF given, old log files beside the MDF are moved aside before the
+                    // rebuild, so a log the database still needs is kept. For C:\Data\Sales.mdf
+                    // this renames C:\Data\Sales_log.ldf and C:\Data\Sales.ldf to *.ldf.old. A
+                    // file that cannot be moved is left in place and the attach still goes ahead.
                     if (string.IsNullOrEmpty(ldfPath))
                     {
                         string dir = Path.GetDirectoryName(mdfPath);
                         string baseName = Path.GetFileNameWithoutExtension(mdfPath);
                         string[] staleLogs = { Path.Combine(dir, baseName + "_log.ldf"), Path.Combine(dir, baseName + ".ldf") };
-                        foreach (string p in staleLogs) try { if (File.Exists(p)) File.Delete(p); } catch { }
+                        foreach (string p in staleLogs) try { if (File.Exists(p)) File.Move(p, p + ".old"); } catch { }
                     }
                     using (SqlConnection conn = GetSqlConnection("master"))
                     {
@@ -117,9 +117,9 @@ namespace DatabaseRecoverySuite
                         try { LongCmd(cmdText, conn).ExecuteNonQuery(); }
                         catch (SqlException ex) when (ex.Number == 9003 || ex.Number == 5170 || ex.Number == 1813)
                         {
-                            // When the retry runs, the LDF the user picked is deleted from disk
-                            // before the log is rebuilt. Only the MDF is carried over.
-                            if (!string.IsNullOrEmpty(ldfPath)) { try { File.Delete(ldfPath); } catch { } }
+                            // When the retry runs, the LDF the user picked is moved aside to
+                            // *.ldf.old before the log is rebuilt. Only the MDF is carried over.
+                            if (!string.IsNullOrEmpty(ldfPath)) { try { File.Move(ldfPath, ldfPath + ".old"); } catch { } }
                             // The retry reuses the open master connection. If it also throws, the
                             // outer catch reports the failure and the database is not attached.
                             LongCmd(string.Format("CREATE DATABASE [{0}] ON (FILENAME = N'{1}') FOR ATTACH_REBUILD_LOG", dbName.Replace("]","]]"), mdfPath.Replace("'","''")), conn).ExecuteNonQuery();
@@ -437,6 +437,7 @@ namespace DatabaseRecoverySuite
             {
                 try
                 {
+                    string repairErrors = "";
                     using (SqlConnection conn = GetSqlConnection("master"))
                     {
                         conn.Open();
@@ -456,7 +457,6 @@ namespace DatabaseRecoverySuite
                         catch { }
 
                         UpdateProgress(35, "Running DBCC CHECKDB with REPAIR_ALLOW_DATA_LOSS...");
-                        string repairErrors = "";
                         // With this flag set, errors of severity 16 or lower arrive as InfoMessage
                         // events instead of exceptions, so DBCC messages are gathered rather than
                         // aborting the run. The finally block detaches the handler and clears the
@@ -472,15 +472,23 @@ namespace DatabaseRecoverySuite
                         finally { conn.InfoMessage -= inlineRepairHandler; conn.FireInfoMessageEventOnUserErrors = false; }
 
                         UpdateProgress(80, "Bringing database ONLINE...");
-                        // Failures of ONLINE and MULTI_USER are ignored, and the completion
-                        // message below is still shown.
+                        // Failures of ONLINE and MULTI_USER are collected with the repair's
+                        // messages, and the completion message below shows them.
                         try { LongCmd(string.Format("ALTER DATABASE [{0}] SET ONLINE", dbEsc), conn).ExecuteNonQuery(); }
-                        catch { }
+                        catch (Exception ex) { repairErrors += ex.Message + "\n"; }
                         try { LongCmd(string.Format("ALTER DATABASE [{0}] SET MULTI_USER WITH ROLLBACK IMMEDIATE", dbEsc), conn).ExecuteNonQuery(); }
-                        catch { }
+                        catch (Exception ex) { repairErrors += ex.Message + "\n"; }
                     }
                     Invoke(new Action(() => {
                         prgRepair.Value = 100; prgRepair.Visible = false;
+                        if (repairErrors != "")
+                        {
+                            AddLog("Emergency recovery on [" + dbName + "] reported:\n" + repairErrors.Trim(), true);
+                            MessageBox.Show("⚠ Emergency recovery on [" + dbName + "] reported:\n\n" + repairErrors.Trim() + "\n\nRefresh your connection and check the database state.",
+                                "Recovery Finished With Messages", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                            RefreshDbList();
+                            return;
+                        }
                         AddLog("Emergency recovery complete on [" + dbName + "].", false);
                         MessageBox.Show("✅ Emergency recovery complete!\n\nDatabase [" + dbName + "] should now be ONLINE.\n\nRefresh your connection to verify.",
                             "Recovery Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -384,7 +384,7 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
                                 using (var rdr = cmd.ExecuteReader())
                                 {
                                     int fc = rdr.FieldCount;
-                                    string colNames = string.Join(", ", Enumerable(fc, i => "[" + rdr.GetName(i) + "]"));
+                                    string colNames = string.Join(", ", Enumerable(fc, i => "[" + rdr.GetName(i).Replace("]", "]]") + "]"));
 
                                     while (rdr.Read())
                                     {
@@ -393,15 +393,22 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
                                         {
                                             if (rdr.IsDBNull(i)) { vals[i] = "NULL"; continue; }
                                             var t   = rdr.GetFieldType(i);
-                                            string v = rdr.GetValue(i).ToString();
-                                            // Text, dates, GUIDs and offsets are written as N'...'
-                                            // literals with single quotes doubled. Booleans become
-                                            // 1 or 0, and every other type is written unquoted
-                                            // through ToString.
-                                            if (t == typeof(string) || t == typeof(DateTime) || t == typeof(Guid) || t == typeof(DateTimeOffset))
+                                            object o = rdr.GetValue(i);
+                                            var inv = System.Globalization.CultureInfo.InvariantCulture;
+                                            string v = o is DateTime ? ((DateTime)o).ToString("yyyy-MM-ddTHH:mm:ss.fff", inv)
+                                                : o is DateTimeOffset ? ((DateTimeOffset)o).ToString("yyyy-MM-ddTHH:mm:ss.fffzzz", inv)
+                                                : Convert.ToString(o, inv);
+                                            // Text, dates, times, GUIDs and offsets are written as
+                                            // N'...' literals with single quotes doubled, dates in ISO
+                                            // form with milliseconds. Booleans become 1 or 0, binary
+                                            // data a 0x literal, and every other type is written
+                                            // unquoted in the invariant culture.
+                                            if (t == typeof(string) || t == typeof(DateTime) || t == typeof(Guid) || t == typeof(DateTimeOffset) || t == typeof(TimeSpan))
                                                 vals[i] = "N'" + v.Replace("'","''") + "'";
                                             else if (t == typeof(bool))
                                                 vals[i] = (bool)rdr.GetValue(i) ? "1" : "0";
+                                            else if (t == typeof(byte[]))
+                                                vals[i] = "0x" + BitConverter.ToString((byte[])o).Replace("-", "");
                                             else
                                                 vals[i] = v;
                                         }

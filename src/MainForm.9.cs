@@ -127,7 +127,8 @@ namespace DatabaseRecoverySuite
                         conn.Open();
                         var parts = tbl.Split('.');
                         // Only character column types are listed, so the chosen column is always
-                        // one the REPLACE in Apply is run against.
+                        // one the REPLACE in Apply is run against; text and ntext are cast to
+                        // NVARCHAR(MAX) there, since REPLACE rejects them.
                         SqlCommand cmd = new SqlCommand("SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA=@s AND TABLE_NAME=@t AND DATA_TYPE IN ('varchar','nvarchar','char','nchar','text','ntext') ORDER BY ORDINAL_POSITION", conn);
                         // A name with no dot is looked up in the dbo schema.
                         cmd.Parameters.AddWithValue("@s", parts.Length == 2 ? parts[0] : "dbo"); cmd.Parameters.AddWithValue("@t", parts.Length == 2 ? parts[1] : tbl);
@@ -158,7 +159,7 @@ namespace DatabaseRecoverySuite
                     if (string.IsNullOrEmpty(txtFind.Text)) return;
                     string col = cmbCol.SelectedItem.ToString();
                     string[] parts = tblCap.Split('.'); string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tblCap.Replace("]", "]]") + "]";
-                    try { using (SqlConnection conn = GetSqlConnection(sqlActiveDb)) { conn.Open(); SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM " + safeTbl + " WHERE [" + col.Replace("]", "]]") + "] LIKE @pat", conn); cmd.Parameters.AddWithValue("@pat", "%" + txtFind.Text + "%"); int cnt = (int)cmd.ExecuteScalar(); MessageBox.Show(cnt + " row(s) contain '" + txtFind.Text + "' in [" + col + "].", "Preview Count"); } }
+                    try { using (SqlConnection conn = GetSqlConnection(sqlActiveDb)) { conn.Open(); SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM " + safeTbl + " WHERE [" + col.Replace("]", "]]") + "] LIKE @pat ESCAPE '\\'", conn); cmd.Parameters.AddWithValue("@pat", "%" + LikeEscape(txtFind.Text) + "%"); int cnt = (int)cmd.ExecuteScalar(); MessageBox.Show(cnt + " row(s) contain '" + txtFind.Text + "' in [" + col + "].", "Preview Count"); } }
                     catch (Exception ex) { ShowError(ex, ""); }
                 };
                 btnApply.Click += delegate(object s, EventArgs e)
@@ -171,7 +172,7 @@ namespace DatabaseRecoverySuite
                     try
                     {
                         int affected = 0;
-                        using (SqlConnection conn = GetSqlConnection(sqlActiveDb)) { conn.Open(); SqlCommand cmd = new SqlCommand("UPDATE " + safeTbl + " SET [" + col.Replace("]", "]]") + "] = REPLACE([" + col.Replace("]", "]]") + "], @find, @replace)", conn); cmd.Parameters.AddWithValue("@find", txtFind.Text); cmd.Parameters.AddWithValue("@replace", txtReplace.Text); affected = cmd.ExecuteNonQuery(); }
+                        using (SqlConnection conn = GetSqlConnection(sqlActiveDb)) { conn.Open(); SqlCommand cmd = new SqlCommand("UPDATE " + safeTbl + " SET [" + col.Replace("]", "]]") + "] = REPLACE(CAST([" + col.Replace("]", "]]") + "] AS NVARCHAR(MAX)), @find, @replace) WHERE [" + col.Replace("]", "]]") + "] LIKE @pat ESCAPE '\\'", conn); cmd.Parameters.AddWithValue("@pat", "%" + LikeEscape(txtFind.Text) + "%"); cmd.Parameters.AddWithValue("@find", txtFind.Text); cmd.Parameters.AddWithValue("@replace", txtReplace.Text); affected = cmd.ExecuteNonQuery(); }
                         AddLog(string.Format("Find & Replace: {0} rows updated in [{1}].[{2}].", affected, tblCap, col), false);
                         MessageBox.Show("✅ " + affected + " row(s) updated.", "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         // The dialog closes only on success; after an error it stays open for
@@ -180,9 +181,12 @@ namespace DatabaseRecoverySuite
                     }
                     catch (Exception ex) { ShowError(ex, ""); }
                 };
-                dlg.ShowDialog(this);
+                using (dlg) dlg.ShowDialog(this);
             }, "Find & Replace");
         }
+
+        /// <summary>Makes %, _, [ and the escape character itself match literally in LIKE ... ESCAPE '\'.</summary>
+        private static string LikeEscape(string s) { return s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\["); }
 
         // ---------------------------------------------------------
         // DETECT DUPLICATE RECORDS
@@ -299,8 +303,8 @@ namespace DatabaseRecoverySuite
                 g.DrawRectangle(lp, logoX, logoY, logo-1, logo-1);
             using (Font f = new Font("Segoe UI", 8.5f, FontStyle.Bold))
             {
-                StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString("UPI", f, Brushes.Black, new RectangleF(logoX, logoY, logo, logo), sf);
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                    g.DrawString("UPI", f, Brushes.Black, new RectangleF(logoX, logoY, logo, logo), sf);
             }
         }
         /// <summary>

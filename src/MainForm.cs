@@ -153,7 +153,7 @@ namespace DatabaseRecoverySuite
             // uses the user and password fields.
             cmbSqlAuth.SelectedIndex = 1; // Custom Login
             txtSqlUser.Text = "sa";
-            txtSqlPass.Text = "master@123";
+            txtSqlPass.Text = System.Configuration.ConfigurationManager.AppSettings["SaPassword"];
             AddLog("SQL Server Express detected — credentials pre-filled. Click 'Connect to SQL Server' to connect.", false);
         }
 
@@ -165,15 +165,16 @@ namespace DatabaseRecoverySuite
             bool ssmsOk = SqlServerDetector.IsSsmsInstalled();
             // Runs on a thread-pool thread, so the labels are updated through Invoke on the UI
             // thread. Invoke throws if the window handle does not exist yet, and it blocks this
-            // worker until the UI thread has applied the text.
+            // worker until the UI thread has applied the text. If the window closed meanwhile,
+            // Invoke throws and the update is dropped.
             if (this.IsHandleCreated)
-                this.Invoke(new Action(() =>
+                try { this.Invoke(new Action(() =>
                 {
                     _lblSqlExpressStatus.Text = "SQL Server Express:  " + (sqlOk  ? "✓ Installed" : "✗ Not installed");
                     _lblSqlExpressStatus.ForeColor = sqlOk  ? Color.FromArgb(0x10, 0x7C, 0x41) : Color.FromArgb(0xB4, 0x00, 0x00);
                     _lblSsmsStatus.Text = "SSMS:                      " + (ssmsOk ? "✓ Installed" : "✗ Not installed");
                     _lblSsmsStatus.ForeColor = ssmsOk ? Color.FromArgb(0x10, 0x7C, 0x41) : Color.FromArgb(0xB4, 0x00, 0x00);
-                }));
+                })); } catch (InvalidOperationException) { }
         }
 
         private void LoadAssets()

@@ -117,6 +117,22 @@ INSERT INTO [Small] VALUES (1, N'one'), (2, N'two');";
                     Assert.Equal(300, Driver.Exec(target, "SELECT COUNT(*) FROM Big"));
                 }
                 Assert.Equal("MULTI_USER", Driver.Exec("master", $"SELECT user_access_desc FROM sys.databases WHERE name = N'{db}'"));
+
+                string junk = Path.Combine(Driver.Home, db + "_junk.bak");
+                File.WriteAllText(junk, "not a backup");
+                Driver.Post(() => d.Invoke("BtnRestoreDb_Click", null, EventArgs.Empty));
+                Driver.ChooseFile(junk);
+                var target2 = Driver.WaitForm(f => f.Text == "Restore Into Database", "restore target");
+                Driver.Type(target2, t => true, db + "_junk");
+                Driver.Click(target2, "Start Restore");
+                Driver.Answer($"Restore backup into database [{db}_junk]?", "Yes");
+                Assert.Contains("incorrectly formed", Driver.Answer("Restore failed"));
+
+                Damage(db, 1, 16);
+                Driver.Post(() => d.Invoke("BtnBackupDb_Click", null, EventArgs.Empty));
+                Driver.ChooseFile(bak);
+                Driver.Answer("already exists", "OK");
+                Driver.Answer("Backup failed");
             }
         }
 
@@ -126,6 +142,13 @@ INSERT INTO [Small] VALUES (1, N'one'), (2, N'two');";
             string db = NewDb();
             using (var d = Open(db))
             {
+                Driver.Post(() => d.Invoke("BtnExecuteMaint_Click", null, EventArgs.Empty));
+                Driver.Answer("Start full automated repair sequence", "Yes");
+                Driver.Answer("Full automated database repair completed successfully!");
+                Assert.Contains("Integrity check passed.", d.Log);
+                Assert.Contains("Standard repair (REPAIR_REBUILD) executed successfully.", d.Log);
+                Assert.DoesNotContain("REPAIR_ALLOW_DATA_LOSS", d.Log);
+
                 Damage(db, new FileInfo(Mdf(db)).Length / 4096);
                 Driver.Post(() => d.Invoke("BtnExecuteMaint_Click", null, EventArgs.Empty));
                 Driver.Answer("Start full automated repair sequence", "Yes");
@@ -169,7 +192,9 @@ INSERT INTO [Small] VALUES (1, N'one'), (2, N'two');";
                 Assert.Equal(300, Driver.Exec("withlog_" + db, "SELECT COUNT(*) FROM Big"));
                 Assert.Equal("SIMPLE", Driver.Exec("master", $"SELECT recovery_model_desc FROM sys.databases WHERE name = N'withlog_{db}'"));
 
+                string chosenLog = File.ReadAllText(ldf);
                 Attach(d, "mismatch_" + other, Mdf(other), ldf);
+                Assert.Equal(chosenLog, File.ReadAllText(ldf + ".old"));
                 Assert.False(File.Exists(ldf) && File.ReadAllText(ldf) == File.ReadAllText(otherLdf));
                 Assert.Equal(2, Driver.Exec("mismatch_" + other, "SELECT COUNT(*) FROM Small"));
             }
@@ -221,7 +246,7 @@ INSERT INTO [Small] VALUES (1, N'one'), (2, N'two');";
                 d.Call("EmergencyRecovery");
                 Driver.Click(Prompt(db), "OK");
                 Driver.Answer($"EMERGENCY RECOVERY on [{db}]", "Yes");
-                Driver.Answer("Emergency recovery complete!");
+                Assert.Contains("the database file header has been rebuilt", Driver.Answer($"Emergency recovery on [{db}] reported"));
                 Assert.Equal("ONLINE", Driver.Exec("master", $"SELECT state_desc FROM sys.databases WHERE name = N'{db}'"));
                 Assert.Equal(2, Driver.Exec(db, "SELECT COUNT(*) FROM Small"));
             }

@@ -222,15 +222,27 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
         [Fact]
         public void InsertScriptsQuoteTextAndKeepNumbers()
         {
-            using (var d = Open(out _))
+            string db = Driver.NewDatabase(Shop + "CREATE TABLE [Scans] ([At] DATETIME, [Data] VARBINARY(10), [Ratio] FLOAT); INSERT INTO [Scans] VALUES ('2026-12-13 15:30:45.123', 0x0102FF, 2.5);");
+            using (var d = new Driver())
             {
-                string file = Path.Combine(Driver.Home, Guid.NewGuid() + ".sql");
-                d.SelectTable("dbo.Orders");
-                d.Call("GenerateInsertScripts");
-                Driver.ChooseFile(file);
-                d.WaitLog("INSERT script: 2 rows written");
-                var lines = File.ReadAllLines(file);
-                Assert.Contains("INSERT INTO [dbo].[Orders] ([Id], [CustomerId], [Total]) VALUES (1, 1, 99.50);", lines);
+                d.License();
+                d.Connect(db);
+                var culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    foreach (var table in new[] { "dbo.Orders", "dbo.Scans" })
+                    {
+                        string file = Path.Combine(Driver.Home, Guid.NewGuid() + ".sql");
+                        d.SelectTable(table);
+                        d.Call("GenerateInsertScripts");
+                        Driver.ChooseFile(file);
+                        Driver.Answer("INSERT statements written.", "No");
+                        Assert.Contains(table == "dbo.Orders" ? "INSERT INTO [dbo].[Orders] ([Id], [CustomerId], [Total]) VALUES (1, 1, 99.50);"
+                            : "INSERT INTO [dbo].[Scans] ([At], [Data], [Ratio]) VALUES (N'2026-12-13T15:30:45.123', 0x0102FF, 2.5);", File.ReadAllLines(file));
+                    }
+                }
+                finally { System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture; }
             }
         }
 
@@ -284,7 +296,7 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
                 Assert.StartsWith("2 row(s) contain 'Pune' in [City].", Driver.Answer("row(s) contain"));
                 Driver.Click(dlg, "Apply Replace");
                 Driver.Answer("UPDATE [City] in all matching rows", "Yes");
-                Assert.Contains("3 row(s) updated.", Driver.Answer("row(s) updated."));
+                Assert.Contains("2 row(s) updated.", Driver.Answer("row(s) updated."));
                 Assert.Equal(2, Driver.Exec(db, "SELECT COUNT(*) FROM Customers WHERE City = N'Pune City'"));
             }
         }

@@ -502,6 +502,7 @@ namespace SqlServerStandIn
                     while (i < sql.Length && (char.IsLetterOrDigit(sql[i]) || sql[i] == '_' || sql[i] == '@' || sql[i] == '$' || sql[i] == '#')) i++;
                     kind = ch == '@' ? 'v' : 'i';
                 }
+                else if (ch == '0' && i + 1 < sql.Length && char.ToUpperInvariant(sql[i + 1]) == 'X') { i += 2; while (i < sql.Length && Uri.IsHexDigit(sql[i])) i++; kind = 'n'; }
                 else if (char.IsDigit(ch)) { while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++; kind = 'n'; }
                 else { i++; if ((ch == '+' || ch == '<' || ch == '>' || ch == '!') && i < sql.Length && (sql[i] == '=' || sql[i] == '>')) i++; kind = 'p'; }
                 string text = sql.Substring(start, i - start);
@@ -619,6 +620,8 @@ namespace SqlServerStandIn
                     int kw = next(n1);
                     if (kw < t.Count && t[kw].Text.Equals("REFERENCES", StringComparison.OrdinalIgnoreCase)) { k = n1; continue; }
                 }
+                // a binary literal 0x0102FF is SQLite's blob X'0102FF'
+                if (x.Kind == 'n' && x.Text.Length > 1 && char.ToUpperInvariant(x.Text[1]) == 'X') { string hex = x.Text.Substring(2); o.Add(new Tok { Kind = 'n', Text = "X'" + (hex.Length % 2 == 1 ? "0" : "") + hex + "'" }); continue; }
                 if (x.Text == "+" && x.Kind == 'p' && IsConcat(t, k)) { o.Add(new Tok { Kind = 'p', Text = "||" }); continue; }
                 o.Add(x);
             }

@@ -329,7 +329,7 @@ namespace SqlServerStandIn
             var found = Findings(conn, table);
             Report(w, "CHECKTABLE", table, found, RowCount(conn, table), quiet);
             if (found.Count > 0) server.Log("spid" + Spid, $"DBCC CHECKTABLE ({Database}.dbo.{table}) found {found.Count} errors.");
-            if (!quiet) w.Message(false, 2528, 10, "DBCC execution completed.");
+            if (!quiet) w.Message(false, 2528, 10, "DBCC execution completed. If DBCC printed error messages, contact your system administrator.");
         }
 
         private void CheckDb(DbInfo db, string repair, TdsWriter w, bool quiet)
@@ -366,7 +366,7 @@ namespace SqlServerStandIn
                 server.Log("spid" + Spid, $"DBCC CHECKDB ({db.Name}) found {errors} errors and repaired 0 errors.");
             }
             else if (!quiet) w.Message(false, 8989, 10, $"CHECKDB found 0 allocation errors and 0 consistency errors in database '{db.Name}'.");
-            if (!quiet) w.Message(false, 2528, 10, "DBCC execution completed.");
+            if (!quiet) w.Message(false, 2528, 10, "DBCC execution completed. If DBCC printed error messages, contact your system administrator.");
         }
 
         /// <summary>REPAIR_ALLOW_DATA_LOSS: a new file from the schema and every row that can still be read; the rest is dropped and reported.</summary>
