@@ -159,17 +159,27 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
             }
         }
 
+        private static Form QueryRunner(Driver d)
+        {
+            d.Call("OpenQueryRunner");
+            return Driver.WaitForm(f => f.Text.Contains("SQL Query Runner"), "query runner");
+        }
+
+        private static void Execute(Form runner, string sql)
+        {
+            Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = sql);
+            Driver.Click(runner, "Execute");
+        }
+
         [Fact]
         public void QueryRunnerShowsRowsAffectedCountsAndErrors()
         {
             using (var d = Open(out string db))
             {
-                d.Call("OpenQueryRunner");
-                var runner = Driver.WaitForm(f => f.Text.Contains("SQL Query Runner"), "query runner");
+                var runner = QueryRunner(d);
                 Func<string, string> run = sql =>
                 {
-                    Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = sql);
-                    Driver.Click(runner, "Execute");
+                    Execute(runner, sql);
                     string status = null;
                     Driver.WaitUntil(() => (status = Driver.All(runner).OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("✅") || t.StartsWith("❌"))) != null, "query status");
                     return status;
@@ -177,8 +187,7 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
                 Assert.StartsWith("✅ 3 rows", run("SELECT TOP 5 [Name] + N' / ' + [City] AS Who FROM dbo.Customers ORDER BY Id"));
                 Assert.Equal("Asha / Pune", Driver.OnUi(() => Driver.All(runner).OfType<DataGridView>().First().Rows[0].Cells[0].Value));
                 Assert.StartsWith("✅ 2 row(s) affected", run("UPDATE dbo.Customers SET City = N'Mumbai' WHERE Name = N'Asha'"));
-                Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = "INSERT INTO dbo.Customers ([Name]) VALUES (N'Once'); SELECT * FROM dbo.Nowhere");
-                Driver.Click(runner, "Execute");
+                Execute(runner, "INSERT INTO dbo.Customers ([Name]) VALUES (N'Once'); SELECT * FROM dbo.Nowhere");
                 Assert.Contains("Invalid object name 'Nowhere'.", Driver.Answer("Invalid object"));
                 Assert.Equal(1, Driver.Exec(db, "SELECT COUNT(*) FROM dbo.Customers WHERE Name = N'Once'"));
             }
@@ -190,10 +199,8 @@ INSERT INTO [dbo].[Orders] ([CustomerId], [Total]) VALUES (1, 99.50), (2, 10);";
             using (var d = Open(out string db))
             {
                 Driver.Exec("master", $"ALTER DATABASE [{db}] SET OFFLINE");
-                d.Call("OpenQueryRunner");
-                var runner = Driver.WaitForm(f => f.Text.Contains("SQL Query Runner"), "query runner");
-                Driver.OnUi(() => Driver.All(runner).OfType<RichTextBox>().First().Text = "SELECT DB_NAME() AS Db");
-                Driver.Click(runner, "Execute");
+                var runner = QueryRunner(d);
+                Execute(runner, "SELECT DB_NAME() AS Db");
                 Driver.WaitUntil(() => Driver.All(runner).OfType<DataGridView>().First().Rows.Count == 1, "query result");
                 Assert.Equal(Driver.OnUi(() => Driver.All(runner).OfType<ComboBox>().First().SelectedItem), Driver.OnUi(() => Driver.All(runner).OfType<DataGridView>().First().Rows[0].Cells[0].Value));
                 Driver.Exec("master", $"ALTER DATABASE [{db}] SET ONLINE");

@@ -51,9 +51,9 @@ namespace System.Management
             int code;
             switch (methodName)
             {
-                case "CancelAllJobs": Wmi.Run("cancel", new[] { "-a", Queue }, out code); break;
-                case "SetDefaultPrinter": Wmi.Run("lpadmin", new[] { "-d", Queue }, out code); break;
-                case "Resume": Wmi.Run("cupsenable", new[] { Queue }, out code); if (code == 0) Wmi.Run("cupsaccept", new[] { Queue }, out code); break;
+                case "CancelAllJobs": Wmi.Run("cancel", new[] { "-a", Queue }, out code, out _); break;
+                case "SetDefaultPrinter": Wmi.Run("lpadmin", new[] { "-d", Queue }, out code, out _); break;
+                case "Resume": Wmi.Run("cupsenable", new[] { Queue }, out code, out _); if (code == 0) Wmi.Run("cupsaccept", new[] { Queue }, out code, out _); break;
                 default: throw new NotSupportedException(methodName);
             }
             var result = new ManagementBaseObject();
@@ -78,9 +78,7 @@ namespace System.Management
             return output;
         }
 
-        internal static string Run(string exe, string[] args, out int code) { return Run(exe, args, out code, out _); }
-
-        private static string Run(string exe, string[] args, out int code, out string error)
+        internal static string Run(string exe, string[] args, out int code, out string error)
         {
             var psi = new ProcessStartInfo(exe, string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\""))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi))
