@@ -118,10 +118,10 @@ namespace DatabaseRecoverySuite
                     // escaped. Backslashes must be doubled first, otherwise the backslash added
                     // before a quote would be doubled too. For example, PC01\SQLEXPRESS becomes
                     // PC01\\SQLEXPRESS.
-                    Func<string, string> J = (s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+                    Func<string, string> jsonEscape = (s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
                     // Doubled braces produce literal braces in the interpolated string. The label
                     // is always the database name.
-                    string cfg = $@"{{""server"": ""{J(normalizedServer)}"", ""database"": ""{J(_activeDb)}"", ""user"": ""{J(_user)}"", ""password"": ""{J(_pass)}"", ""label"": ""{J(_activeDb)}""}}";
+                    string cfg = $@"{{""server"": ""{jsonEscape(normalizedServer)}"", ""database"": ""{jsonEscape(_activeDb)}"", ""user"": ""{jsonEscape(_user)}"", ""password"": ""{jsonEscape(_pass)}"", ""label"": ""{jsonEscape(_activeDb)}""}}";
                     File.WriteAllText(config, cfg);
 
                     // The config holds the password, so it is deleted as soon as the engine has

@@ -149,8 +149,8 @@ namespace DatabaseRecoverySuite
                 Button btnPreview = new Button { Text = "Preview Count", Location = new Point(14, 180), Size = new Size(130, 32), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(224, 230, 242), ForeColor = Color.FromArgb(0, 90, 158) }; btnPreview.FlatAppearance.BorderSize = 0;
                 Button btnApply = new Button { Text = "Apply Replace", Location = new Point(152, 180), Size = new Size(130, 32), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(0, 120, 215), ForeColor = Color.White }; btnApply.FlatAppearance.BorderSize = 0;
                 // The DialogResult on this button closes the modal dialog without a handler.
-                Button btnCB = new Button { Text = "Cancel", Location = new Point(290, 180), Size = new Size(124, 32), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(108, 117, 125), ForeColor = Color.White, DialogResult = DialogResult.Cancel }; btnCB.FlatAppearance.BorderSize = 0;
-                dlg.Controls.AddRange(new Control[] { btnPreview, btnApply, btnCB });
+                Button btnCancel = new Button { Text = "Cancel", Location = new Point(290, 180), Size = new Size(124, 32), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(108, 117, 125), ForeColor = Color.White, DialogResult = DialogResult.Cancel }; btnCancel.FlatAppearance.BorderSize = 0;
+                dlg.Controls.AddRange(new Control[] { btnPreview, btnApply, btnCancel });
 
                 string tblCap = tbl;
                 btnPreview.Click += delegate(object s, EventArgs e)

@@ -548,7 +548,7 @@ namespace DatabaseRecoverySuite
                     {
                         var sel = grid.SelectedRows;
                         if (sel.Count == 0) { MessageBox.Show("Select a row first."); return; }
-                        int fixed_ = 0;
+                        int fixedCount = 0;
                         // The connection uses the database selected when the button is clicked.
                         using (SqlConnection conn = GetSqlConnection(sqlActiveDb))
                         {
@@ -563,13 +563,13 @@ namespace DatabaseRecoverySuite
                                 {
                                     // Attempt auto-fix with sp_change_users_login 'AUTO_FIX'
                                     new SqlCommand(string.Format("EXEC sp_change_users_login 'AUTO_FIX', N'{0}'", userName.Replace("'","''")), conn).ExecuteNonQuery();
-                                    fixed_++;
+                                    fixedCount++;
                                     AddLog("Auto-fixed orphaned user: " + userName, false);
                                 }
                                 catch (Exception ex2) { AddLog("Could not fix " + userName + ": " + ex2.Message, true); }
                             }
                         }
-                        MessageBox.Show(  fixed_ + " user(s) fixed.", "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(  fixedCount + " user(s) fixed.", "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     };
                 });
             }

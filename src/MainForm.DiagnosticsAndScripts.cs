@@ -473,7 +473,7 @@ FROM INFORMATION_SCHEMA.COLUMNS c
 WHERE c.TABLE_SCHEMA=@s AND c.TABLE_NAME=@t ORDER BY c.ORDINAL_POSITION", conn);
                     colCmd.Parameters.AddWithValue("@s", schema);
                     colCmd.Parameters.AddWithValue("@t", tbl);
-                    var parts2 = new List<string>();
+                    var definitions = new List<string>();
                     using (var rdr = colCmd.ExecuteReader())
                     {
                         while (rdr.Read())
@@ -501,7 +501,7 @@ WHERE c.TABLE_SCHEMA=@s AND c.TABLE_NAME=@t ORDER BY c.ORDINAL_POSITION", conn);
                             // The default expression is appended exactly as the catalog returns
                             // it.
                             if (def != null) col += " DEFAULT " + def;
-                            parts2.Add(col);
+                            definitions.Add(col);
                         }
                     }
 
@@ -518,11 +518,11 @@ ORDER BY c.ORDINAL_POSITION", conn);
                     using (var rdr = pkCmd.ExecuteReader())
                         while (rdr.Read()) { pkName=rdr.GetString(0); pkCols.Add("["+rdr.GetString(1)+"]"); }
                     if (pkCols.Count > 0)
-                        parts2.Add($"    CONSTRAINT [{pkName}] PRIMARY KEY ({string.Join(", ",pkCols.ToArray())})");
+                        definitions.Add($"    CONSTRAINT [{pkName}] PRIMARY KEY ({string.Join(", ",pkCols.ToArray())})");
 
                     // Joining the definitions avoids a trailing comma after the last column or
                     // constraint.
-                    ddl.Append(string.Join(",\n", parts2.ToArray()));
+                    ddl.Append(string.Join(",\n", definitions.ToArray()));
                     ddl.AppendLine();
                     ddl.AppendLine(");");
                 }

@@ -331,17 +331,17 @@ namespace DatabaseRecoverySuite
                             var checkCmd = LongCmd(
                                 $@"DBCC CHECKDB (N'{sqlActiveDb.Replace("'", "''")}') WITH ALL_ERRORMSGS, NO_INFOMSGS", mConn);
                             string checkErrors = "";
-                            SqlInfoMessageEventHandler h1 = (s, ev) => { checkErrors += ev.Message + "\n"; };
+                            SqlInfoMessageEventHandler checkHandler = (s, ev) => { checkErrors += ev.Message + "\n"; };
                             // With FireInfoMessageEventOnUserErrors set, errors of severity 16 or
                             // lower arrive through InfoMessage instead of throwing, so CHECKDB
                             // findings collect in checkErrors and the sequence goes on. The flag
                             // and handler are removed in finally so later commands on mConn throw
                             // normally.
                             mConn.FireInfoMessageEventOnUserErrors = true;
-                            mConn.InfoMessage += h1;
+                            mConn.InfoMessage += checkHandler;
                             try { checkCmd.ExecuteNonQuery(); }
                             catch (Exception ex) { checkErrors += ex.Message + "\n"; }
-                            finally { mConn.InfoMessage -= h1; mConn.FireInfoMessageEventOnUserErrors = false; }
+                            finally { mConn.InfoMessage -= checkHandler; mConn.FireInfoMessageEventOnUserErrors = false; }
 
                             // With NO_INFOMSGS only findings and errors make checkErrors
                             // non-empty. The result only changes the message; steps 2 to 7 run
@@ -389,9 +389,9 @@ namespace DatabaseRecoverySuite
                                     var repCmd = LongCmd(
                                         $@"DBCC CHECKDB (N'{sqlActiveDb.Replace("'", "''")}', REPAIR_REBUILD) WITH ALL_ERRORMSGS, NO_INFOMSGS", mConn);
                                     string repairErrors = "";
-                                    SqlInfoMessageEventHandler h2 = (s, ev) => { repairErrors += ev.Message + "\n"; };
+                                    SqlInfoMessageEventHandler repairHandler = (s, ev) => { repairErrors += ev.Message + "\n"; };
                                     mConn.FireInfoMessageEventOnUserErrors = true;
-                                    mConn.InfoMessage += h2;
+                                    mConn.InfoMessage += repairHandler;
                                     try
                                     {
                                         repCmd.ExecuteNonQuery();
@@ -413,7 +413,7 @@ namespace DatabaseRecoverySuite
                                         else { AddLog("Standard repair (REPAIR_REBUILD) executed successfully."); }
                                     }
                                     catch (Exception ex) { AddLog("Standard repair failed: " + ex.Message, true); }
-                                    finally { mConn.InfoMessage -= h2; mConn.FireInfoMessageEventOnUserErrors = false; }
+                                    finally { mConn.InfoMessage -= repairHandler; mConn.FireInfoMessageEventOnUserErrors = false; }
                                 }
                                 catch (Exception ex) { AddLog("Repair setup failed: " + ex.Message, true); }
                             }

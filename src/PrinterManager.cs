@@ -22,7 +22,7 @@ namespace DatabaseRecoverySuite
         /// </summary>
         public static Action<string, bool> Log;
 
-        private static void L(string m, bool err = false)
+        private static void WriteLog(string m, bool err = false)
         {
             // Exceptions from the subscriber are swallowed so a failing log handler never aborts a
             // printer action.
@@ -57,7 +57,7 @@ namespace DatabaseRecoverySuite
                     }
                 }
             }
-            catch (Exception ex) { L("Enumerate printers failed: " + ex.Message, true); }
+            catch (Exception ex) { WriteLog("Enumerate printers failed: " + ex.Message, true); }
             // The default printer comes first, then the rest alphabetically. On failure, whatever
             // was collected before the exception is still returned.
             return list.OrderByDescending(x => x.IsDefault).ThenBy(x => x.Name).ToList();
@@ -138,7 +138,7 @@ namespace DatabaseRecoverySuite
                     }
                 }
             }
-            catch (Exception ex) { L("PnP active-device scan failed: " + ex.Message, true); }
+            catch (Exception ex) { WriteLog("PnP active-device scan failed: " + ex.Message, true); }
             // Without any active USBPRINT device, the registry walk cannot match anything.
             if (activePnpIds.Count == 0) return result;
 
@@ -195,14 +195,14 @@ namespace DatabaseRecoverySuite
                     }
                 }
             }
-            catch (Exception ex) { L("USB registry scan failed: " + ex.Message, true); }
+            catch (Exception ex) { WriteLog("USB registry scan failed: " + ex.Message, true); }
             return result;
         }
 
         /// <summary>Force Windows to re-enumerate all PnP devices (forces USB re-detection).</summary>
         public static void RescanDevices()
         {
-            L("Triggering Windows device rescan (pnputil /scan-devices)…");
+            WriteLog("Triggering Windows device rescan (pnputil /scan-devices)…");
             RunElevated("pnputil.exe", "/scan-devices", 60000);
         }
 
@@ -220,7 +220,7 @@ namespace DatabaseRecoverySuite
             var devices = DetectUsbPrinterDevices();
             if (devices.Count == 0)
             {
-                L("No USB printer hardware detected. Make sure the USB cable is plugged in and the printer is powered on.", true);
+                WriteLog("No USB printer hardware detected. Make sure the USB cable is plugged in and the printer is powered on.", true);
                 return "No USB printer detected. Plug in the USB cable, power on the printer, then retry.";
             }
             int installed = 0, already = 0, failed = 0;
@@ -228,12 +228,12 @@ namespace DatabaseRecoverySuite
             {
                 // The queue check comes before the port check. A device that already has a queue
                 // is never reinstalled.
-                if (d.HasQueue) { already++; sb.AppendLine($"✔ {d.FriendlyName} — already installed on {d.PortName}"); L("Already installed: " + d.FriendlyName + " (" + d.PortName + ")"); continue; }
+                if (d.HasQueue) { already++; sb.AppendLine($"✔ {d.FriendlyName} — already installed on {d.PortName}"); WriteLog("Already installed: " + d.FriendlyName + " (" + d.PortName + ")"); continue; }
                 if (string.IsNullOrEmpty(d.PortName)) { failed++; sb.AppendLine($"✖ {d.FriendlyName} — no USB port assigned yet"); continue; }
                 // The new queue gets a name no existing printer uses, so printui does not collide
                 // with a queue of the same name.
                 var name = MakeUniqueName(d.FriendlyName);
-                L("Installing generic driver for '" + d.FriendlyName + "' on " + d.PortName + "…");
+                WriteLog("Installing generic driver for '" + d.FriendlyName + "' on " + d.PortName + "…");
                 string msg;
                 if (InstallGenericPrinter(name, d.PortName, out msg))
                 {
@@ -247,7 +247,7 @@ namespace DatabaseRecoverySuite
                 }
             }
             var summary = $"USB scan complete: {installed} newly installed, {already} already present, {failed} failed.";
-            L(summary);
+            WriteLog(summary);
             // The summary goes at the top, but it can only be built after all devices have been
             // counted.
             sb.Insert(0, summary + Environment.NewLine + Environment.NewLine);
@@ -299,7 +299,7 @@ namespace DatabaseRecoverySuite
                 var ps = new PrinterSettings { PrinterName = printerName };
                 // IsValid is checked first so a missing printer returns a message instead of
                 // throwing inside Print().
-                if (!ps.IsValid) { message = "Printer not found or not ready: " + printerName; L(message, true); return false; }
+                if (!ps.IsValid) { message = "Printer not found or not ready: " + printerName; WriteLog(message, true); return false; }
                 using (var pd = new PrintDocument())
                 {
                     pd.PrinterSettings.PrinterName = printerName;
@@ -328,15 +328,15 @@ namespace DatabaseRecoverySuite
                     pd.Print();
                 }
                 message = "Test page sent to " + printerName;
-                L(message);
+                WriteLog(message);
                 return true;
             }
-            catch (Exception ex) { message = ex.Message; L("Test print failed: " + ex.Message, true); return false; }
+            catch (Exception ex) { message = ex.Message; WriteLog("Test print failed: " + ex.Message, true); return false; }
         }
 
         public static bool RestartSpooler(out string message)
         {
-            L("Restarting Print Spooler service…");
+            WriteLog("Restarting Print Spooler service…");
             try
             {
                 using (var sc = new ServiceController("Spooler"))
@@ -354,7 +354,7 @@ namespace DatabaseRecoverySuite
                     sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 }
                 message = "Print Spooler restarted.";
-                L(message);
+                WriteLog(message);
                 return true;
             }
             catch (Exception)
@@ -362,14 +362,14 @@ namespace DatabaseRecoverySuite
                 // service control may be denied without admin; fall back to elevated command
                 var code = RunElevatedCmd("net stop spooler & net start spooler", 60000);
                 message = code == 0 ? "Print Spooler restarted (elevated)." : "Could not restart spooler (run app as administrator).";
-                L(message, code != 0);
+                WriteLog(message, code != 0);
                 return code == 0;
             }
         }
 
         public static bool ClearStuckJobsAllPrinters(out string message)
         {
-            L("Clearing all stuck print jobs (spool purge)…");
+            WriteLog("Clearing all stuck print jobs (spool purge)…");
             // stop spooler, wipe spool folder, start spooler (elevated)
             var spoolPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"spool\PRINTERS");
             // This deletes spool files for every printer, not just one. The folder is
@@ -377,7 +377,7 @@ namespace DatabaseRecoverySuite
             // because it holds those files open.
             var code = RunElevatedCmd("net stop spooler & del /Q /F \"" + spoolPath + "\\*.*\" & net start spooler", 60000);
             message = code == 0 ? "Print queues cleared and spooler restarted." : "Could not clear queues (run app as administrator).";
-            L(message, code != 0);
+            WriteLog(message, code != 0);
             return code == 0;
         }
 
@@ -386,7 +386,7 @@ namespace DatabaseRecoverySuite
             try
             {
                 // One printer is expected per name, and the method returns on the first match.
-                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{Esc(printerName)}'"))
+                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{WqlEscape(printerName)}'"))
                 using (var c = s.Get())
                 {
                     foreach (ManagementObject p in c)
@@ -396,12 +396,12 @@ namespace DatabaseRecoverySuite
                         p.Dispose();
                         uint code = Convert.ToUInt32(r["ReturnValue"]);
                         message = code == 0 ? "Cancelled all jobs on " + printerName : "Could not cancel jobs on " + printerName + " (error " + code + ").";
-                        L(message, code != 0);
+                        WriteLog(message, code != 0);
                         return code == 0;
                     }
                 }
             }
-            catch (Exception ex) { message = ex.Message; L("Cancel jobs failed: " + ex.Message, true); return false; }
+            catch (Exception ex) { message = ex.Message; WriteLog("Cancel jobs failed: " + ex.Message, true); return false; }
             message = "Printer not found"; return false;
         }
 
@@ -409,7 +409,7 @@ namespace DatabaseRecoverySuite
         {
             try
             {
-                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{Esc(printerName)}'"))
+                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{WqlEscape(printerName)}'"))
                 using (var c = s.Get())
                 {
                     foreach (ManagementObject p in c)
@@ -418,12 +418,12 @@ namespace DatabaseRecoverySuite
                         p.Dispose();
                         uint code = Convert.ToUInt32(r["ReturnValue"]);
                         message = code == 0 ? printerName + " is now the default printer." : "Could not set " + printerName + " as default (error " + code + ").";
-                        L(message, code != 0);
+                        WriteLog(message, code != 0);
                         return code == 0;
                     }
                 }
             }
-            catch (Exception ex) { message = ex.Message; L("Set default failed: " + ex.Message, true); return false; }
+            catch (Exception ex) { message = ex.Message; WriteLog("Set default failed: " + ex.Message, true); return false; }
             message = "Printer not found"; return false;
         }
 
@@ -432,7 +432,7 @@ namespace DatabaseRecoverySuite
             bool didSomething = false;
             try
             {
-                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{Esc(printerName)}'"))
+                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{WqlEscape(printerName)}'"))
                 using (var c = s.Get())
                 {
                     foreach (ManagementObject p in c)
@@ -445,9 +445,9 @@ namespace DatabaseRecoverySuite
                     }
                 }
             }
-            catch (Exception ex) { message = ex.Message; L("Set online failed: " + ex.Message, true); return false; }
+            catch (Exception ex) { message = ex.Message; WriteLog("Set online failed: " + ex.Message, true); return false; }
             message = didSomething ? printerName + " set online / resumed." : "Could not change online state (try Restart Spooler).";
-            L(message, !didSomething);
+            WriteLog(message, !didSomething);
             return didSomething;
         }
 
@@ -455,7 +455,7 @@ namespace DatabaseRecoverySuite
         {
             try
             {
-                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{Esc(printerName)}'"))
+                using (var s = new ManagementObjectSearcher($"SELECT * FROM Win32_Printer WHERE Name='{WqlEscape(printerName)}'"))
                 using (var c = s.Get())
                 {
                     foreach (ManagementObject p in c)
@@ -465,7 +465,7 @@ namespace DatabaseRecoverySuite
                         p.Delete();
                         p.Dispose();
                         message = "Removed printer " + printerName;
-                        L(message);
+                        WriteLog(message);
                         return true;
                     }
                 }
@@ -475,7 +475,7 @@ namespace DatabaseRecoverySuite
                 // fallback to elevated printui
                 var code = RunElevated("rundll32.exe", $"printui.dll,PrintUIEntry /dl /n \"{printerName}\"", 30000);
                 message = code == 0 ? "Removed printer " + printerName : "Could not remove printer (run app as administrator).";
-                L(message, code != 0);
+                WriteLog(message, code != 0);
                 return code == 0;
             }
             message = "Printer not found"; return false;
@@ -486,7 +486,7 @@ namespace DatabaseRecoverySuite
         {
             var sb = new StringBuilder();
             sb.AppendLine($"🔧 Auto-resolve started for: {printerName}");
-            L("Auto-resolve started for " + printerName);
+            WriteLog("Auto-resolve started for " + printerName);
             string m;
             // Only successful steps are added to the report, so failures show only in the log.
             if (CancelJobs(printerName, out m)) sb.AppendLine("• " + m);
@@ -500,7 +500,7 @@ namespace DatabaseRecoverySuite
             string statusLine = refreshed == null ? "Printer no longer present." : "Current status: " + refreshed.StatusText;
             sb.AppendLine("• " + statusLine);
             sb.AppendLine("✅ Auto-resolve finished. Try a test print.");
-            L("Auto-resolve finished for " + printerName);
+            WriteLog("Auto-resolve finished for " + printerName);
             return sb.ToString();
         }
 
@@ -528,7 +528,7 @@ namespace DatabaseRecoverySuite
                     return p.ExitCode;
                 }
             }
-            catch (Exception ex) { L("Elevated command failed: " + ex.Message, true); return -3; }
+            catch (Exception ex) { WriteLog("Elevated command failed: " + ex.Message, true); return -3; }
         }
 
         private static int RunElevatedCmd(string command, int timeoutMs)
@@ -550,6 +550,6 @@ namespace DatabaseRecoverySuite
         /// Backslashes are doubled and quotes escaped with one, because WQL string literals treat
         /// backslash as the escape.
         /// </summary>
-        private static string Esc(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'"); }
+        private static string WqlEscape(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("'", "\\'"); }
     }
 }

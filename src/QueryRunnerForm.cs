@@ -493,7 +493,7 @@ namespace DatabaseRecoverySuite
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 int bytesRead;
-                System.Collections.Generic.List<DataGridViewRow> buffer_rows = new System.Collections.Generic.List<DataGridViewRow>();
+                System.Collections.Generic.List<DataGridViewRow> pendingRows = new System.Collections.Generic.List<DataGridViewRow>();
                 
                 while ((bytesRead = fs.Read(buffer, 0, bufferSize)) > 0)
                 {
@@ -545,15 +545,15 @@ namespace DatabaseRecoverySuite
                                 // X8 is a minimum width. Offsets above 0xFFFFFFFF print more
                                 // digits.
                                 row.CreateCells(dgvResults, $"0x{absoluteOffset:X8}", str.Length.ToString(), str);
-                                buffer_rows.Add(row);
+                                pendingRows.Add(row);
                                 
                                 // Flush buffer to UI every 200 rows to keep UI responsive
-                                if (buffer_rows.Count >= 200)
+                                if (pendingRows.Count >= 200)
                                 {
                                     // The list is copied before the hand-off because it is cleared
                                     // and refilled while the UI adds the rows.
-                                    var toAdd = buffer_rows.ToArray();
-                                    buffer_rows.Clear();
+                                    var toAdd = pendingRows.ToArray();
+                                    pendingRows.Clear();
                                     this.Invoke(new Action(() => dgvResults.Rows.AddRange(toAdd)));
                                 }
                             }
@@ -563,10 +563,10 @@ namespace DatabaseRecoverySuite
                     }
 
                     // Flush remaining rows
-                    if (buffer_rows.Count > 0)
+                    if (pendingRows.Count > 0)
                     {
-                        var toAdd = buffer_rows.ToArray();
-                        buffer_rows.Clear();
+                        var toAdd = pendingRows.ToArray();
+                        pendingRows.Clear();
                         this.Invoke(new Action(() => dgvResults.Rows.AddRange(toAdd)));
                     }
 
