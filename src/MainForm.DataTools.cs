@@ -35,7 +35,6 @@ namespace DatabaseRecoverySuite
                 {
                     if (savf.ShowDialog() != DialogResult.OK) return;
                     string savePath = savf.FileName;
-                    string tblCap = tbl;
                     prgRepair.Value = 0; prgRepair.Visible = true;
                     // Controls belong to the UI thread, so the worker reaches them only through
                     // Invoke. IsBackground lets the application exit while an export is still
@@ -45,11 +44,11 @@ namespace DatabaseRecoverySuite
                         try
                         {
                             long rows = 0;
-                            string[] parts = tblCap.Split('.');
+                            string[] parts = tbl.Split('.');
                             // Doubling ']' keeps a name that contains a bracket inside one quoted
                             // identifier. Only "schema.table" is split; a name with no dot or more
                             // than one dot is quoted whole.
-                            string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tblCap.Replace("]", "]]") + "]";
+                            string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tbl.Replace("]", "]]") + "]";
                             using (SqlConnection conn = GetSqlConnection(sqlActiveDb))
                             using (StreamWriter sw = new StreamWriter(savePath, false, new System.Text.UTF8Encoding(true)))
                             {
@@ -85,15 +84,14 @@ namespace DatabaseRecoverySuite
                                 }
                                 sw.Write("\n]");
                             }
-                            long finalRows = rows;
                             this.Invoke(new Action(delegate
                             {
                                 prgRepair.Value = 100; prgRepair.Visible = false;
                                 // Integer division rounds down, so a 1,500-byte file is logged as
                                 // 1 KB.
                                 long sz = new System.IO.FileInfo(savePath).Length / 1024;
-                                AddLog(string.Format("JSON export: {0:N0} rows → {1} ({2} KB)", finalRows, savePath, sz), false);
-                                if (MessageBox.Show(string.Format("✅ Exported {0:N0} rows to JSON.\n\nOpen file?", finalRows), "Done", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+                                AddLog(string.Format("JSON export: {0:N0} rows → {1} ({2} KB)", rows, savePath, sz), false);
+                                if (MessageBox.Show(string.Format("✅ Exported {0:N0} rows to JSON.\n\nOpen file?", rows), "Done", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                                     Process.Start(savePath);
                             }));
                         }
@@ -152,13 +150,12 @@ namespace DatabaseRecoverySuite
                 Button btnCancel = new Button { Text = "Cancel", Location = new Point(290, 180), Size = new Size(124, 32), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(108, 117, 125), ForeColor = Color.White, DialogResult = DialogResult.Cancel }; btnCancel.FlatAppearance.BorderSize = 0;
                 dlg.Controls.AddRange(new Control[] { btnPreview, btnApply, btnCancel });
 
-                string tblCap = tbl;
                 btnPreview.Click += delegate(object s, EventArgs e)
                 {
                     // An empty search string is ignored, so nothing is counted.
                     if (string.IsNullOrEmpty(txtFind.Text)) return;
                     string col = cmbCol.SelectedItem.ToString();
-                    string[] parts = tblCap.Split('.'); string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tblCap.Replace("]", "]]") + "]";
+                    string[] parts = tbl.Split('.'); string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tbl.Replace("]", "]]") + "]";
                     try { using (SqlConnection conn = GetSqlConnection(sqlActiveDb)) { conn.Open(); SqlCommand cmd = new SqlCommand("SELECT COUNT(*) FROM " + safeTbl + " WHERE [" + col.Replace("]", "]]") + "] LIKE @pat ESCAPE '\\'", conn); cmd.Parameters.AddWithValue("@pat", "%" + LikeEscape(txtFind.Text) + "%"); int cnt = (int)cmd.ExecuteScalar(); MessageBox.Show(cnt + " row(s) contain '" + txtFind.Text + "' in [" + col + "].", "Preview Count"); } }
                     catch (Exception ex) { ShowError(ex, ""); }
                 };
@@ -167,13 +164,13 @@ namespace DatabaseRecoverySuite
                     // An empty search string is ignored, so nothing is updated.
                     if (string.IsNullOrEmpty(txtFind.Text)) return;
                     string col = cmbCol.SelectedItem.ToString();
-                    if (MessageBox.Show(string.Format("UPDATE [{0}] in all matching rows of [{1}]?", col, tblCap), "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
-                    string[] parts = tblCap.Split('.'); string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tblCap.Replace("]", "]]") + "]";
+                    if (MessageBox.Show(string.Format("UPDATE [{0}] in all matching rows of [{1}]?", col, tbl), "Confirm", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+                    string[] parts = tbl.Split('.'); string safeTbl = parts.Length == 2 ? "[" + parts[0].Replace("]", "]]") + "].[" + parts[1].Replace("]", "]]") + "]" : "[" + tbl.Replace("]", "]]") + "]";
                     try
                     {
                         int affected = 0;
                         using (SqlConnection conn = GetSqlConnection(sqlActiveDb)) { conn.Open(); SqlCommand cmd = new SqlCommand("UPDATE " + safeTbl + " SET [" + col.Replace("]", "]]") + "] = REPLACE(CAST([" + col.Replace("]", "]]") + "] AS NVARCHAR(MAX)), @find, @replace) WHERE [" + col.Replace("]", "]]") + "] LIKE @pat ESCAPE '\\'", conn); cmd.Parameters.AddWithValue("@pat", "%" + LikeEscape(txtFind.Text) + "%"); cmd.Parameters.AddWithValue("@find", txtFind.Text); cmd.Parameters.AddWithValue("@replace", txtReplace.Text); affected = cmd.ExecuteNonQuery(); }
-                        AddLog(string.Format("Find & Replace: {0} rows updated in [{1}].[{2}].", affected, tblCap, col), false);
+                        AddLog(string.Format("Find & Replace: {0} rows updated in [{1}].[{2}].", affected, tbl, col), false);
                         MessageBox.Show("✅ " + affected + " row(s) updated.", "Done", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         // The dialog closes only on success; after an error it stays open for
                         // another try.

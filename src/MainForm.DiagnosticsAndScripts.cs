@@ -277,14 +277,11 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
                                         if (row % 500 == 0)
                                             Invoke(new Action(() => prgRepair.Value = Math.Min(95, row*100/lines.Length)));
                                     }
-                                    // The counts are copied to locals before the closure is queued
-                                    // to the UI thread.
-                                    int i2=inserted, s2=skipped;
                                     Invoke(new Action(() =>
                                     {
                                         prgRepair.Value = 100; prgRepair.Visible = false;
-                                        AddLog($"CSV import done. {i2} rows inserted, {s2} skipped.", false);
-                                        MessageBox.Show($"✅ Import complete!\n\nInserted : {i2} rows\nSkipped  : {s2} (errors)\nTable    : [{tableName}]",
+                                        AddLog($"CSV import done. {inserted} rows inserted, {skipped} skipped.", false);
+                                        MessageBox.Show($"✅ Import complete!\n\nInserted : {inserted} rows\nSkipped  : {skipped} (errors)\nTable    : [{tableName}]",
                                             "Import Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         LoadLiveTables();
                                     }));
@@ -355,8 +352,6 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
 
                     string savePath = dlg.FileName;
                     prgRepair.Value = 0; prgRepair.Visible = true;
-                    // The thread closure works on this copy of the table name.
-                    string tblCapture = table;
 
                     new Thread(() =>
                     {
@@ -367,12 +362,12 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
                             using (var writer = new StreamWriter(savePath, false, new UTF8Encoding(true)))
                             {
                                 conn.Open();
-                                string[] parts = tblCapture.Split('.');
+                                string[] parts = table.Split('.');
                                 // Only a name with exactly one dot is split into schema and table.
                                 // Any other name uses dbo with the whole string as the table name,
                                 // so "a.b.c" becomes [dbo].[a.b.c].
                                 string sch  = parts.Length==2 ? parts[0] : "dbo";
-                                string tbl  = parts.Length==2 ? parts[1] : tblCapture;
+                                string tbl  = parts.Length==2 ? parts[1] : table;
                                 string full = $"[{sch.Replace("]","]]")}].[{tbl.Replace("]","]]")}]";
 
                                 writer.WriteLine($"-- INSERT scripts for {full}");
@@ -406,7 +401,7 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
                                             if (t == typeof(string) || t == typeof(DateTime) || t == typeof(Guid) || t == typeof(DateTimeOffset) || t == typeof(TimeSpan))
                                                 vals[i] = "N'" + v.Replace("'","''") + "'";
                                             else if (t == typeof(bool))
-                                                vals[i] = (bool)rdr.GetValue(i) ? "1" : "0";
+                                                vals[i] = (bool)o ? "1" : "0";
                                             else if (t == typeof(byte[]))
                                                 vals[i] = "0x" + BitConverter.ToString((byte[])o).Replace("-", "");
                                             else
@@ -418,14 +413,11 @@ WHERE r.session_id > 50 AND r.session_id <> @@SPID ORDER BY r.total_elapsed_time
                                     }
                                 }
                             }
-                            // The count is copied into a local before the completion closure is
-                            // queued.
-                            long r2 = rows;
                             Invoke(new Action(() =>
                             {
                                 prgRepair.Value = 100; prgRepair.Visible = false;
-                                AddLog($"INSERT script: {r2:N0} rows written → {savePath}", false);
-                                if (MessageBox.Show($"✅ {r2:N0} INSERT statements written.\n\nOpen file?", "Done",
+                                AddLog($"INSERT script: {rows:N0} rows written → {savePath}", false);
+                                if (MessageBox.Show($"✅ {rows:N0} INSERT statements written.\n\nOpen file?", "Done",
                                     MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                                     Process.Start(savePath);
                             }));

@@ -238,9 +238,9 @@ namespace DatabaseRecoverySuite
                                     // default path or a logical name, the file restores to the
                                     // path recorded in the backup.
                                     if (!string.IsNullOrEmpty(dataLogical) && !string.IsNullOrEmpty(defData))
-                                        sb.AppendFormat(", MOVE @dataLogical TO @dataFile", "");
+                                        sb.Append(", MOVE @dataLogical TO @dataFile");
                                     if (!string.IsNullOrEmpty(logLogical) && !string.IsNullOrEmpty(defLog))
-                                        sb.AppendFormat(", MOVE @logLogical TO @logFile", "");
+                                        sb.Append(", MOVE @logLogical TO @logFile");
 
                                     var restoreCmd = LongCmd(sb.ToString(), conn);
                                     restoreCmd.Parameters.AddWithValue("@path", backupPath);
@@ -544,17 +544,15 @@ namespace DatabaseRecoverySuite
                                 }
                             }
 
-                            // The counters are copied into locals that the UI lambda captures.
-                            int doneC = done, skippedC = skipped;
                             this.Invoke(new Action(() =>
                             {
                                 prgRepair.Value   = 100;
                                 prgRepair.Visible = false;
                                 btnAccessToSql.Enabled = true;
                                 btnAccessToSql.Text    = "📥 Access → SQL Server";
-                                AddLog($"Import complete! {doneC} imported, {skippedC} skipped (already existed).", false);
+                                AddLog($"Import complete! {done} imported, {skipped} skipped (already existed).", false);
                                 MessageBox.Show(
-                                    $"✅ Import complete!\n\nImported : {doneC} table(s)\nSkipped  : {skippedC} (table already exists in SQL)\n\nDatabase : [{targetDb}]",
+                                    $"✅ Import complete!\n\nImported : {done} table(s)\nSkipped  : {skipped} (table already exists in SQL)\n\nDatabase : [{targetDb}]",
                                     "Import Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 LoadLiveTables();
                             }));
