@@ -49,7 +49,7 @@ namespace DatabaseRecoverySuite
             };
             this.Controls.Add(pnlHeader);
 
-            MenuStrip menuStrip = new MenuStrip { BackColor = Color.FromArgb(232, 236, 240), ForeColor = Color.FromArgb(33, 37, 41), Font = new Font("Segoe UI", 9F), Padding = new Padding(4, 2, 0, 2) };
+            MenuStrip menuStrip = new MenuStrip { BackColor = Color.FromArgb(232, 236, 240), ForeColor = fgText, Font = new Font("Segoe UI", 9F), Padding = new Padding(4, 2, 0, 2) };
 
             ToolStripMenuItem mnuDatabase = new ToolStripMenuItem("🗄  Database");
             mnuDatabase.DropDownItems.AddRange(new ToolStripItem[] {
@@ -113,7 +113,7 @@ namespace DatabaseRecoverySuite
 
 
             // ── Log panel (docked bottom, hidden by default, toggles on click) ──
-            Panel pnlLogStrip = new Panel { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(224, 230, 242), Cursor = Cursors.Hand };
+            Panel pnlLogStrip = new Panel { Dock = DockStyle.Bottom, Height = 26, BackColor = bgHeader, Cursor = Cursors.Hand };
             Label lblLogToggle = new Label { Text = "▲  DIAGNOSTIC LOG  —  click to expand", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = clrBlueLnk, Padding = new Padding(12, 0, 0, 0), Cursor = Cursors.Hand };
             Label lblLogArrow = new Label { Text = "▲", Dock = DockStyle.Right, Width = 30, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = clrBlueLnk, Cursor = Cursors.Hand };
             pnlLogStrip.Controls.Add(lblLogToggle);
@@ -154,7 +154,7 @@ namespace DatabaseRecoverySuite
 
             int colBtnW = 146;
 
-            // ── NEW OUTER PANEL ──
+            // ── OUTER PANEL ──
             Panel pnlLeftOuter = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.FromArgb(232, 236, 240) };
 
             // ── LEFT SIDEBAR: connection fields (width set when the outer panel resizes) ──
@@ -291,7 +291,7 @@ namespace DatabaseRecoverySuite
             tblrepairToolbar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 22F));
             tblrepairToolbar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33F));
 
-            btnSqlScanCorruption = new Button { Text = "🔍 Scan Database for Corruption (DBCC)", Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(224, 230, 242), ForeColor = clrBlueLnk, Enabled = false, Font = new Font("Segoe UI", 9F, FontStyle.Bold), Margin = new Padding(0, 0, 8, 0) };
+            btnSqlScanCorruption = new Button { Text = "🔍 Scan Database for Corruption (DBCC)", Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, BackColor = bgHeader, ForeColor = clrBlueLnk, Enabled = false, Font = new Font("Segoe UI", 9F, FontStyle.Bold), Margin = new Padding(0, 0, 8, 0) };
             btnSqlScanCorruption.FlatAppearance.BorderColor = clrBlueLnk;
             btnSqlDropTable = new Button { Text = "🗑 Drop Table", Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(220, 53, 69), ForeColor = Color.White, Enabled = false, Font = new Font("Segoe UI", 9F, FontStyle.Bold), Margin = new Padding(0, 0, 8, 0) };
             btnSqlDropTable.FlatAppearance.BorderSize = 0;
@@ -306,7 +306,7 @@ namespace DatabaseRecoverySuite
             dgvLiveTables = new DataGridView { Dock = DockStyle.Fill, BackgroundColor = bgCard, ForeColor = fgText, GridColor = clrGray, AllowUserToAddRows = false, AllowUserToDeleteRows = false, ReadOnly = true, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BorderStyle = BorderStyle.FixedSingle };
             dgvLiveTables.DefaultCellStyle.BackColor = Color.White;
             dgvLiveTables.DefaultCellStyle.ForeColor = fgText;
-            dgvLiveTables.DefaultCellStyle.SelectionBackColor = Color.FromArgb(0, 120, 215);
+            dgvLiveTables.DefaultCellStyle.SelectionBackColor = clrAccent;
             dgvLiveTables.DefaultCellStyle.SelectionForeColor = Color.White;
             dgvLiveTables.ColumnHeadersDefaultCellStyle.BackColor = bgHeader;
             dgvLiveTables.ColumnHeadersDefaultCellStyle.ForeColor = fgText;
@@ -352,14 +352,14 @@ namespace DatabaseRecoverySuite
 
 
             // ── Hover colour pairs (normal, hover) for themed action buttons ──
-            btnSqlConnect.Tag = new[] { clrAccent, Color.FromArgb(0, 90, 158) };                            // SkyBlue -> Royal
+            btnSqlConnect.Tag = new[] { clrAccent, clrBlueLnk };                            // SkyBlue -> Royal
             btnExecuteMaint.Tag = new[] { Color.FromArgb(92, 45, 145), Color.FromArgb(70, 30, 115) };       // Purple -> Dark Purple
 
-            btnSqlScanCorruption.Tag = new[] { Color.FromArgb(224, 230, 242), Color.FromArgb(200, 215, 235) }; // NeutralGray
+            btnSqlScanCorruption.Tag = new[] { bgHeader, Color.FromArgb(200, 215, 235) }; // NeutralGray
             btnSqlDropTable.Tag = new[] { Color.FromArgb(220, 53, 69), Color.FromArgb(190, 40, 55) };          // Rose
             btnSqlForceDrop.Tag = new[] { Color.FromArgb(170, 0, 0), Color.FromArgb(130, 0, 0) };              // BurgundyRed
 
-            btnBackupDb.Tag = new[] { Color.FromArgb(13, 110, 68), Color.FromArgb(10, 85, 52) };              // Pure Forest Green
+            btnBackupDb.Tag = new[] { clrSuccess, Color.FromArgb(10, 85, 52) };              // Pure Forest Green
             btnRestoreDb.Tag = new[] { Color.FromArgb(13, 71, 161), Color.FromArgb(10, 55, 130) };           // Deep Indigo
             btnSqlToAccess.Tag = new[] { Color.FromArgb(1, 87, 155), Color.FromArgb(1, 65, 120) };            // Midnight Sky Blue
             btnAccessToSql.Tag = new[] { Color.FromArgb(38, 120, 75), Color.FromArgb(28, 95, 58) };           // Leaf Green
